@@ -1,0 +1,10 @@
+/*
+ * A class wrapping one mutable int, so every holder of one instance shares the same count.
+ */
+namespace SBO.DataAccess.QueryProvider
+{
+    internal class ParamaterCounter
+    {
+        public int Counter { get; set; }
+    }
+}
