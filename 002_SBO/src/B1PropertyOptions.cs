@@ -9,6 +9,7 @@ namespace SBO
     /// None is 0 and DoNotIncludeInSelect is 1, so the flags combine.
     /// </summary>
     None,
-    DoNotIncludeInSelect
+    DoNotIncludeInSelect,
+    PrimaryKey = 2
   }
 }

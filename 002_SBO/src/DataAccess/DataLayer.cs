@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using SBO.DataAccess.SQLGeneration;
 
 namespace SBO.DataAccess
 {

@@ -3,7 +3,7 @@
  * command strings with the values written in as literals. CommandTextWithParameterDeclaration puts
  * DECLARE and SET statements for each parameter in front of the text.
  * CommandTextWithPreparedParameters wraps the text in an sp_executesql call with a type list and a
- * value list. CommandTextAsHanaSql converts the text with Boyum.TSQLToHANA and then replaces each
+ * value list. CommandTextAsHanaSql converts the text with Elderix.TSQLToHANA and then replaces each
  * parameter name with its literal. All three read Parameters at the moment they are read, and each
  * throws ArgumentOutOfRangeException for an unknown parameter type or date option.
  */
@@ -261,7 +261,7 @@ namespace SBO.DataAccess
             {
                 // Conversion runs first, even with no parameters, so the converter sees @names and
                 // never the literal values put in below.
-                var newCommand = Boyum.TSQLToHANA.Converter.ConvertToHANA(CommandText, true, false, null);
+                var newCommand = Elderix.TSQLToHANA.Converter.ConvertToHANA(CommandText, true, false);
                 
                 if (Parameters == null || Parameters.Count == 0)
                 {

@@ -12,6 +12,8 @@ namespace SBO.DataAccess
     MsSql2012 = 7,
     MsSql2014 = 8,
     MsSql2016 = 10,
+    MsSql2017 = 11,
+    MsSql2019 = 15,
     Hana = 9,
   }
 }

@@ -208,6 +208,11 @@ namespace SBO.DataAccess.AdoNet
             return value;
         }
 
+        public Type GetColumnTypeAsDotNetType(int index)
+        {
+            return this._reader.GetFieldType(index);
+        }
+
         public string GetColumnName(int index)
         {
             return this._reader.GetName(index);

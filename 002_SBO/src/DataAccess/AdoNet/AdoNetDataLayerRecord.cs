@@ -16,6 +16,11 @@ namespace SBO.DataAccess.AdoNet
             this._reader = reader;
         }
 
+        public object GetValueAsObject(string uid)
+        {
+            return this.GetValueAsObject(this._reader, uid);
+        }
+
         public string GetValueAsString(string uid)
         {
             var value = this.GetValueAsObject(this._reader, uid);
@@ -87,9 +92,104 @@ namespace SBO.DataAccess.AdoNet
             get { return this._reader.HasRows; }
         }
 
+        public int ColumnCount
+        {
+            get { return this._reader.FieldCount; }
+        }
+
         public bool IsDbNull(string uid)
         {
             return this._reader.IsDBNull(this._reader.GetOrdinal(uid));
+        }
+
+        public string GetValueAsString(int index)
+        {
+            var value = this.GetValueAsObject(this._reader, index);
+            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
+            {
+                return value.ToString();
+            }
+            return string.Empty;
+        }
+
+        public int GetValueAsInteger(int index)
+        {
+            var value = this.GetValueAsObject(this._reader, index);
+            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
+            {
+                return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            }
+            return 0;
+        }
+
+        public double GetValueAsDouble(int index)
+        {
+            var value = this.GetValueAsObject(this._reader, index);
+            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
+            {
+                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+            }
+            return 0;
+        }
+
+        public decimal GetValueAsDecimal(int index)
+        {
+            return Convert.ToDecimal(GetValueAsDouble(index), CultureInfo.InvariantCulture);
+        }
+
+        public DateTime GetValueAsDateTime(int index)
+        {
+            var value = this.GetValueAsObject(this._reader, index);
+            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
+            {
+                var dateTime = Convert.ToDateTime(value, CultureInfo.InvariantCulture);
+                if (dateTime == new DateTime(1899, 12, 30))
+                    dateTime = DateTime.MinValue;
+
+                return dateTime;
+            }
+            return DateTime.MinValue;
+        }
+
+        public bool GetValueAsBoolean(int index)
+        {
+            return this.GetValueAsString(index).ToUpperInvariant() == "Y";
+        }
+
+        public DataLayerColumnType GetColumnType(int index)
+        {
+            var dataType = this._reader.GetFieldType(index);
+            if (dataType == typeof(DateTime))
+            {
+                return DataLayerColumnType.DateTime;
+            }
+
+            if (dataType == typeof(short) || dataType == typeof(int) || dataType == typeof(long))
+            {
+                return DataLayerColumnType.Integer;
+            }
+
+            if (dataType == typeof(double) || dataType == typeof(decimal) || dataType == typeof(float))
+            {
+                return DataLayerColumnType.Double;
+            }
+
+            return DataLayerColumnType.String;
+        }
+
+        public string GetColumnName(int index)
+        {
+            return this._reader.GetName(index);
+        }
+
+        private object GetValueAsObject(SqlDataReader reader, int index)
+        {
+            // As in the row reader, DBNull becomes null for the index getters.
+            object value = reader[index];
+            if (value == DBNull.Value)
+                value = null;
+
+            return value;
         }
 
         public void Dispose()

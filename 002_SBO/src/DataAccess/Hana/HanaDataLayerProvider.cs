@@ -9,7 +9,6 @@
  * maps, create header objects keyed by a match field, then load each line table with one IN query
  * and attach each line to its header by that key.
  */
-using SBO.B1Update.Abstraction;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -20,8 +19,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using Utilities.ExceptionFactory.Abstraction;
-using Elderix.TSQLtoHANA.Library;
 using SBO.Businesslogic;
 using SBO.DataAccess.Hana.Control;
 

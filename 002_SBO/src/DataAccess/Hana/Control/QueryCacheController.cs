@@ -1,7 +1,7 @@
 using SBO.DataAccess.Hana.Model;
 using System.Collections.Generic;
 using System.Linq;
-using Boyum.TSQLToHANA;
+using Elderix.TSQLToHANA;
 
 namespace SBO.DataAccess.Hana.Control
 {
