@@ -102,95 +102,15 @@ namespace SBO.DataAccess.AdoNet
             return this._reader.IsDBNull(this._reader.GetOrdinal(uid));
         }
 
-        public string GetValueAsString(int index)
-        {
-            var value = this.GetValueAsObject(this._reader, index);
-            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
-            {
-                return value.ToString();
-            }
-            return string.Empty;
-        }
-
-        public int GetValueAsInteger(int index)
-        {
-            var value = this.GetValueAsObject(this._reader, index);
-            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
-            {
-                return Convert.ToInt32(value, CultureInfo.InvariantCulture);
-            }
-            return 0;
-        }
-
-        public double GetValueAsDouble(int index)
-        {
-            var value = this.GetValueAsObject(this._reader, index);
-            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
-            {
-                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-            }
-            return 0;
-        }
-
-        public decimal GetValueAsDecimal(int index)
-        {
-            return Convert.ToDecimal(GetValueAsDouble(index), CultureInfo.InvariantCulture);
-        }
-
-        public DateTime GetValueAsDateTime(int index)
-        {
-            var value = this.GetValueAsObject(this._reader, index);
-            if (value != null && !string.IsNullOrEmpty(value.ToString().Trim()))
-            {
-                var dateTime = Convert.ToDateTime(value, CultureInfo.InvariantCulture);
-                if (dateTime == new DateTime(1899, 12, 30))
-                    dateTime = DateTime.MinValue;
-
-                return dateTime;
-            }
-            return DateTime.MinValue;
-        }
-
-        public bool GetValueAsBoolean(int index)
-        {
-            return this.GetValueAsString(index).ToUpperInvariant() == "Y";
-        }
-
-        public DataLayerColumnType GetColumnType(int index)
-        {
-            var dataType = this._reader.GetFieldType(index);
-            if (dataType == typeof(DateTime))
-            {
-                return DataLayerColumnType.DateTime;
-            }
-
-            if (dataType == typeof(short) || dataType == typeof(int) || dataType == typeof(long))
-            {
-                return DataLayerColumnType.Integer;
-            }
-
-            if (dataType == typeof(double) || dataType == typeof(decimal) || dataType == typeof(float))
-            {
-                return DataLayerColumnType.Double;
-            }
-
-            return DataLayerColumnType.String;
-        }
-
-        public string GetColumnName(int index)
-        {
-            return this._reader.GetName(index);
-        }
-
-        private object GetValueAsObject(SqlDataReader reader, int index)
-        {
-            // As in the row reader, DBNull becomes null for the index getters.
-            object value = reader[index];
-            if (value == DBNull.Value)
-                value = null;
-
-            return value;
-        }
+        // The index getters behave as the row reader's, over the same reader.
+        public string GetValueAsString(int index) => new AdoNetDataLayerReaderRow(this._reader).GetValueAsString(index);
+        public int GetValueAsInteger(int index) => new AdoNetDataLayerReaderRow(this._reader).GetValueAsInteger(index);
+        public double GetValueAsDouble(int index) => new AdoNetDataLayerReaderRow(this._reader).GetValueAsDouble(index);
+        public decimal GetValueAsDecimal(int index) => new AdoNetDataLayerReaderRow(this._reader).GetValueAsDecimal(index);
+        public DateTime GetValueAsDateTime(int index) => new AdoNetDataLayerReaderRow(this._reader).GetValueAsDateTime(index);
+        public bool GetValueAsBoolean(int index) => new AdoNetDataLayerReaderRow(this._reader).GetValueAsBoolean(index);
+        public DataLayerColumnType GetColumnType(int index) => new AdoNetDataLayerReaderRow(this._reader).GetColumnType(index);
+        public string GetColumnName(int index) => this._reader.GetName(index);
 
         public void Dispose()
         {
