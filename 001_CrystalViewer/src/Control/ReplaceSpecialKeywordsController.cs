@@ -225,7 +225,7 @@ namespace CrystalViewer.Control
                             connectionInformation.Database,
                             connectionInformation.DatabaseUsername,
                             connectionInformation.DatabasePassword),
-                        new QueryOption(QueryConversion.ConvertTop1ToLimit1),
+                        new QueryOption(QueryConversion.NoConversion),
                         null));
                 default:
                     throw new ArgumentOutOfRangeException();
