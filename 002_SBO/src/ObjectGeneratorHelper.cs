@@ -250,7 +250,7 @@ namespace SBO
             // bring its own WHERE keyword. A null or empty condition leaves the SELECT unfiltered.
             if (!string.IsNullOrEmpty(whereCondition))
             {
-                sql.AppendFormat(whereCondition);
+                sql.Append(whereCondition);
             }
             return sql;
         }

@@ -68,10 +68,8 @@ namespace SBO.DataAccess
             // below both read it. A null provider fails on the next line with a
             // NullReferenceException.
             Provider = provider;
-            // Provider and provider are the same object here, so either branch writes back the
-            // value it just read: 120 stays 120 and 300 stays 300. The provider's CommandTimeout
-            // setter is still called once.
-            if (provider.CommandTimeout != 300)
+            // A provider whose timeout was set keeps it; one still at 0 (no limit) gets 300.
+            if (provider.CommandTimeout != 0)
             {
                 Provider.CommandTimeout = provider.CommandTimeout;
             }

@@ -45,7 +45,7 @@ namespace SBO.DataAccess.AdoNet
         }
 
         /// <summary>
-        /// Despite the name, an existing row with the same Code is updated rather than left alone.
+        /// An existing row with the same Code is left alone.
         /// </summary>
         public override void AddRecordIfItDoesNotExist(IB1Object @object)
         {
@@ -62,13 +62,7 @@ namespace SBO.DataAccess.AdoNet
             IDataLayerCommand command = new DataLayerCommand(string.Format("SELECT 'Y' FROM [@{0}] WHERE Code = @Code", tableName));
             command.AddParameter("@Code", fieldsAndValues["Code"].Value.ToString());
 
-            if (this._parent.GetValueAsBoolean(command))
-            {
-                // The update also sets Code to its own value, because every field in the
-                // dictionary goes into the SET list.
-                this.UpdateRecord(tableName, fieldsAndValues);
-            }
-            else
+            if (!this._parent.GetValueAsBoolean(command))
             {
                 IDataLayerCommand insertCommand = new DataLayerCommand(this.CreateInsertSql(tableName, fieldsAndValues));
                 this.AddValueParameters(insertCommand, fieldsAndValues);
