@@ -82,6 +82,11 @@ namespace SBO.Tests
         /// </summary>
         protected abstract string Column(string name);
 
+        /// <summary>
+        /// T-SQL in the provider's own dialect, for the calls that send their text unconverted.
+        /// </summary>
+        protected abstract string Native(string tsql);
+
         [Fact]
         public void ScalarsFromTextAndFromCommandsWithEachParameterType()
         {
@@ -228,7 +233,7 @@ namespace SBO.Tests
             var items = Instance.ObjectGenerator<Item>();
             var apple = items.GetRecordByKey(Column("Code"), "A1");
             Assert.Equal(new object[] { "Apple", 5, 1.5, new DateTime(2020, 3, 4), true }, new object[] { apple.Name, apple.Quantity, apple.Price, apple.Date, apple.Active });
-            Assert.Equal(new[] { "B2" }, items.GetRecordsFromQuery("SELECT Code, Name, U_Qty, U_Price, U_Date, U_Active FROM [@ELX_ITEMS] WHERE U_Qty = 10").Select(x => x.Code));
+            Assert.Equal(new[] { "B2" }, items.GetRecordsFromQuery(Native("SELECT Code, Name, U_Qty, U_Price, U_Date, U_Active FROM [@ELX_ITEMS] WHERE U_Qty = 10")).Select(x => x.Code));
         }
 
         [Fact]
@@ -241,7 +246,7 @@ namespace SBO.Tests
         public void ARepeatedPrimaryKeyRaises()
         {
             Instance.ExecuteCommand("UPDATE [@ELX_ITEMS] SET Name = 'Apple' WHERE Code = 'B2'");
-            Assert.Throws<SboDataAccessDuplicateKeyException>(() => Instance.ObjectGenerator<Item>().GetRecordsFromQuery("SELECT Name AS Code, Name, U_Qty, U_Price, U_Date, U_Active FROM [@ELX_ITEMS]"));
+            Assert.Throws<SboDataAccessDuplicateKeyException>(() => Instance.ObjectGenerator<Item>().GetRecordsFromQuery(Native("SELECT Name AS Code, Name, U_Qty, U_Price, U_Date, U_Active FROM [@ELX_ITEMS]")));
         }
 
         [Fact]

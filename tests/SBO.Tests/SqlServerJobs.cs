@@ -42,6 +42,11 @@ namespace SBO.Tests
             return "[" + name + "]";
         }
 
+        protected override string Native(string tsql)
+        {
+            return tsql;
+        }
+
         [Fact]
         public void ConnectionStringForms()
         {

@@ -858,7 +858,8 @@ namespace SBO.DataAccess.Hana
         }
 
         /// <summary>
-        /// Opens the connection when it is not already open, then runs the health probe on it.
+        /// Opens the connection when it is not already open, then runs the health probe on it; a
+        /// connection that fails the probe is closed and opened again.
         /// </summary>
         private void OpenConnectionIfNeeded(OdbcConnection connection)
         {
@@ -866,7 +867,6 @@ namespace SBO.DataAccess.Hana
 
             if (!IfLongLivedConnectionOk(connection))
             {
-                connection = new OdbcConnection(_connectionString);
                 try
                 {
                     connection.Close();
@@ -1817,7 +1817,7 @@ namespace SBO.DataAccess.Hana
             sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
             // The condition is appended as is after the FROM clause, so its keyword, such as
             // WHERE, comes from the caller.
-            if (!string.IsNullOrEmpty(whereCondition)) sql.AppendFormat(whereCondition);
+            if (!string.IsNullOrEmpty(whereCondition)) sql.Append(whereCondition);
             return sql;
         }
 
