@@ -7,17 +7,22 @@ set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 state="${STANDINS_DIR:-/tmp/elx-standins}"
 
+# Waits until the program writing this log says it is listening, then shows the log.
+wait_for() {
+    for _ in $(seq 50); do
+        grep -q listening "$1" 2>/dev/null && break
+        sleep 0.2
+    done
+    cat "$1"
+}
+
 start() {
     mkdir -p "$state"
     dotnet build -c Release "$here/SqlServer/SqlServer.csproj" -nologo -v q >/dev/null
     rm -rf "$state/sqlserver"
     SQLSERVER_STUB_DATA="$state/sqlserver" nohup dotnet "$here/SqlServer/bin/Release/net10.0/SqlServer.dll" >"$state/sqlserver.log" 2>&1 &
     echo $! >"$state/sqlserver.pid"
-    for _ in $(seq 50); do
-        grep -q listening "$state/sqlserver.log" 2>/dev/null && break
-        sleep 0.2
-    done
-    cat "$state/sqlserver.log"
+    wait_for "$state/sqlserver.log"
 
     # HANA: a PostgreSQL cluster of our own (run as the postgres user), set up by Hana/setup.sql,
     # behind the proxy. The HANA user elx/secret with company schema SBOTEST is the tests'.
@@ -32,11 +37,7 @@ start() {
     dotnet build -c Release "$here/Hana/Proxy/Proxy.csproj" -nologo -v q >/dev/null
     HANA_PG_PORT="$pg_port" nohup dotnet "$here/Hana/Proxy/bin/Release/net10.0/Proxy.dll" >"$state/proxy.log" 2>&1 &
     echo $! >"$state/proxy.pid"
-    for _ in $(seq 50); do
-        grep -q listening "$state/proxy.log" 2>/dev/null && break
-        sleep 0.2
-    done
-    cat "$state/proxy.log"
+    wait_for "$state/proxy.log"
 }
 
 stop() {
