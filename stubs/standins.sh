@@ -17,6 +17,7 @@ wait_for() {
 }
 
 start() {
+    stop
     mkdir -p "$state"
     dotnet build -c Release "$here/SqlServer/SqlServer.csproj" -nologo -v q >/dev/null
     rm -rf "$state/sqlserver"
@@ -38,6 +39,16 @@ start() {
     HANA_PG_PORT="$pg_port" nohup dotnet "$here/Hana/Proxy/bin/Release/net10.0/Proxy.dll" >"$state/proxy.log" 2>&1 &
     echo $! >"$state/proxy.pid"
     wait_for "$state/proxy.log"
+
+    # The printer the viewer's print tests name: a CUPS queue, since Mono's printing classes ask
+    # CUPS for the printer before the Crystal stand-in writes the job into CRYSTAL_PRINT_FOLDER.
+    if ! pgrep -x cupsd >/dev/null; then
+        cupsd
+        sleep 1
+        pgrep -x cupsd >"$state/cupsd.pid"
+    fi
+    lpadmin -p ElderixPrinter -E -v socket://127.0.0.1:9100 -m drv:///sample.drv/generic.ppd 2>/dev/null
+    lpstat -p ElderixPrinter
 }
 
 stop() {

@@ -146,10 +146,12 @@ namespace CrystalViewer.View
                         if (printerSettings.PapersizeWidth > 0 && printerSettings.PapersizeHeight > 0)
                         {
                             settings.PaperSizes.Add(new PaperSize("Size", printerSettings.PapersizeWidth, printerSettings.PapersizeHeight));
+                            settings.DefaultPageSettings.PaperSize = settings.PaperSizes[settings.PaperSizes.Count - 1];
                         }
 
                         var paperSource = new PaperSource { SourceName = printerSettings.Papersource };
                         settings.PaperSources.Add(paperSource);
+                        settings.DefaultPageSettings.PaperSource = paperSource;
 
                         settings.DefaultPageSettings.Margins.Left = printerSettings.Leftmargin;
                         settings.DefaultPageSettings.Margins.Right = printerSettings.Rightmargin;
@@ -158,7 +160,7 @@ namespace CrystalViewer.View
                         settings.DefaultPageSettings.Landscape = printerSettings.Landscape;
                         settings.Duplex = printerSettings.Duplex;
 
-                        var pageSetting = new PageSettings(settings);
+                        var pageSetting = settings.DefaultPageSettings;
 
                         reportDocument.PrintToPrinter(settings, pageSetting, false);
                         reportDocument.Close();
