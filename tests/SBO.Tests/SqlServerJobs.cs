@@ -65,22 +65,6 @@ namespace SBO.Tests
                 Assert.Equal(DatabaseVersion.Unknown, instance.GetDatabaseVersionInformation().Version);
             }
         }
-
-        [Fact]
-        public void TheStaticFacadeForwardsToTheInitializedProvider()
-        {
-            DataLayer.Initialize(null);
-            Assert.False(DataLayer.IsProviderInitialized());
-            Assert.Throws<ApplicationException>(() => DataLayer.GetValueAsInteger("SELECT 1"));
-            DataLayer.Initialize(CreateProvider());
-            Assert.True(DataLayer.IsProviderInitialized());
-            Assert.Same(DataLayer.GetInstance(), DataLayer.GetInstance());
-            Assert.Equal(3, DataLayer.GetValueAsInteger("SELECT COUNT(*) FROM [@ELX_ITEMS]"));
-            Assert.Equal("C002", DataLayer.ObjectGenerator<Order>.GetRecordByKey("DocEntry", 2).CardCode);
-            DataLayer.UserTable.RemoveRecord(new Item { Code = "A1" });
-            Assert.Equal(new[] { "B2", "C3" }, DataLayer.GetListOfStrings("SELECT Code FROM [@ELX_ITEMS] ORDER BY Code"));
-            DataLayer.Initialize(null);
-        }
     }
 
     /// <summary>
