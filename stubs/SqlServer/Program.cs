@@ -41,7 +41,6 @@ public static class Program
 internal class Session
 {
     private const byte Prelogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, TransactionManager = 0x0E;
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     private static long _nextTransaction;
 
     private readonly TcpClient _client;
@@ -203,7 +202,7 @@ internal class Session
         }
 
         reply.EnvChange(1, Tokens.BVarChar(database), Tokens.BVarChar("master"));
-        reply.EnvChange(7, Tokens.BVarByte(Collation), Tokens.BVarByte(Array.Empty<byte>()));
+        reply.EnvChange(7, Tokens.BVarByte(Tds.Collation), Tokens.BVarByte(Array.Empty<byte>()));
         var program = Tokens.BVarChar("Microsoft SQL Server");
         reply.Byte(0xAD);
         reply.UShort((ushort)(1 + 4 + program.Length + 4));

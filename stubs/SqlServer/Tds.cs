@@ -12,7 +12,7 @@ namespace SqlServerStandIn;
 internal static class Tds
 {
     private static readonly DateTime Epoch = new(1900, 1, 1);
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
     public static object ReadValue(BinaryReader reader)
     {
