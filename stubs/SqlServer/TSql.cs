@@ -5,7 +5,9 @@
  * Each statement is rewritten where SQLite lacks the T-SQL: TOP n, N'...' literals, DELETE without
  * FROM, OFFSET n ROWS FETCH NEXT m ROWS ONLY, ISNULL, LEN, DATALENGTH (two bytes a character, as
  * for nvarchar) and @@version. Dates are kept as text in SQL Server's unseparated form (yyyyMMdd,
- * with HH:mm:ss:fff when there is a time), which sorts as the dates do.
+ * with HH:mm:ss:fff when there is a time), which sorts as the dates do: CREATE and ALTER give each
+ * column of a date or time type text affinity, where SQLite's numeric one would keep a date without
+ * a time as an integer, sorted before every text.
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -192,6 +194,7 @@ internal static class TSql
         var output = new List<string>();
         var limits = new Dictionary<int, string>();
         var depth = 0;
+        var definition = Is(tokens.FirstOrDefault(x => x.Kind != 's'), "CREATE", "ALTER");
         for (var i = 0; i < tokens.Count; i++)
         {
             var token = tokens[i];
@@ -220,6 +223,10 @@ internal static class TSql
             else if (Is(token, "ISNULL", "LEN", "DATALENGTH") && next >= 0 && tokens[next].Text == "(")
             {
                 text = Is(token, "ISNULL") ? "IFNULL" : Is(token, "LEN") ? "LENGTH" : "2*LENGTH";
+            }
+            else if (definition && Is(token, "DATE", "DATETIME", "DATETIME2", "SMALLDATETIME", "DATETIMEOFFSET", "TIME"))
+            {
+                text += " TEXT";
             }
             else if (Is(token, "DELETE") && !Is(tokens.ElementAtOrDefault(next), "FROM"))
             {

@@ -56,6 +56,14 @@ namespace SBO.Tests
         }
 
         [Fact]
+        public void DateAndTimeParameterComparesWithDatesWithoutATime()
+        {
+            var command = new DataLayerCommand("SELECT COUNT(*) FROM [@ELX_ITEMS] WHERE U_Date >= @From");
+            command.AddParameter("@From", new DateTime(2020, 3, 3, 23, 15, 0), DateTimeParameterOptions.DateAndTime);
+            Assert.Equal(2, Instance.GetValueAsInteger(command));
+        }
+
+        [Fact]
         public void DatabaseVersionIsMappedFromTheServersText()
         {
             Assert.Equal(DatabaseVersion.MsSql2019, Instance.GetDatabaseVersionInformation().Version);
