@@ -533,7 +533,7 @@ namespace SBO
             sqlLines.Remove(sqlLines.Length - 2, 1);
 
             sqlLines.AppendFormat(" FROM \"{0}\" ", subTableMap.Uid);
-            sqlLines.AppendFormat(" WHERE \"{0}\".\"{1}\" IN ({2})", subTableMap.Uid, subTableMap.LinesPropertyUidToMatch, valueList);
+            sqlLines.AppendFormat(" WHERE UPPER(\"{0}\".\"{1}\") IN ({2})", subTableMap.Uid, subTableMap.LinesPropertyUidToMatch, valueList);
         }
     }
 }

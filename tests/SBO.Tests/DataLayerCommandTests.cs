@@ -47,6 +47,10 @@ namespace SBO.Tests
             Assert.Equal("DECLARE @Code NVARCHAR(1);" + nl + "SET @Code = N'';" + nl + "DECLARE @Qty INT;" + nl + "SET @Qty = 5;" + nl
                 + "DECLARE @DocDate DATETIME;" + nl + "SET @DocDate = '20200304 05:06:07:008';" + nl + nl + "SELECT @Code" + nl,
                 command.CommandTextWithParameterDeclaration);
+            var text = new DataLayerCommand("SELECT @Text");
+            text.AddParameter("@Text", new string('x', 4001));
+            Assert.StartsWith("DECLARE @Text NVARCHAR(MAX);", text.CommandTextWithParameterDeclaration);
+            Assert.Contains(",N'@Text nvarchar(MAX)',", text.CommandTextWithPreparedParameters);
         }
 
         [Fact]
@@ -54,6 +58,10 @@ namespace SBO.Tests
         {
             Assert.Equal("SELECT \"Name\" FROM \"@T\" WHERE \"Code\" = N'it''s' AND \"Qty\" > 5 AND \"Price\" = 1.5 AND \"Amount\" = 2.25 AND \"Date\" >= '20200304' AND \"Time\" < '20200304 05:06:07:008' AND \"X\" = 'a'",
                 Command().CommandTextAsHanaSql);
+            var command = new DataLayerCommand("SELECT @Mail, @Doc");
+            command.AddParameter("@Mail", "a@Doc.com");
+            command.AddParameter("@Doc", 5);
+            Assert.Equal("SELECT N'a@Doc.com', 5 FROM DUMMY", command.CommandTextAsHanaSql);
         }
     }
 }

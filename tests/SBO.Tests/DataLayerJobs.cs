@@ -33,6 +33,7 @@ namespace SBO.Tests
     public class OrderNote : IB1Object
     {
         [B1Field("Comments")] public string Comments { get; set; }
+        [B1SubTable("ELX_RDR1", "DocEntry")] public List<OrderLine> Lines { get; set; }
     }
 
     [B1Table("ELX_RDR1")]
@@ -223,6 +224,9 @@ namespace SBO.Tests
             Assert.Equal(3.5m, orders[0].Lines.Single(x => x.ItemCode == "B2").Quantity);
             Assert.Equal("first", orders[0].Note.Comments);
             Assert.Equal("C3", orders[1].Lines.Single().ItemCode);
+            Instance.BeginTransaction();
+            Assert.Equal("C3", generator.GetRecords().Single(x => x.DocEntry == 2).Note.Lines.Single().ItemCode);
+            Instance.RollbackTransaction();
 
             Assert.Equal("C002", generator.GetRecords(" WHERE " + Column("DocEntry") + " = 2").Single().CardCode);
             Assert.Equal("C001", generator.GetRecords(" WHERE " + Column("CardCode") + " = @Card",
@@ -262,12 +266,36 @@ namespace SBO.Tests
             Assert.Throws<InvalidOperationException>(() => items.Single(x => x.Quantity > 1));
             Assert.True(items.Any(x => x.Price < 1));
             Assert.False(items.Any(x => x.Price > 100));
+            Assert.True(items.AsQueryable().All(x => x.Quantity >= 5));
+            Assert.False(items.AsQueryable().Where(x => x.Active).All(x => x.Quantity < 15));
             Assert.Equal(3, items.Count());
             Assert.Equal(2, items.Count(x => x.Active));
+            Assert.Equal(new[] { "B2" }, items.Where(x => x.Active == false).ToList().Select(x => x.Code));
             Assert.Equal(2, items.SkipAndTake(1, 5).Count());
             Assert.Equal(3, items.ToList().Count);
             Assert.Equal(new[] { "A1" }, items.AsQueryable().Where(x => x.Quantity < 6).ToList().Select(x => x.Code));
             Assert.Equal(new[] { "Z9" }, items.OverrideObjectTable("@ELX_ARCHIVE").Where(x => x.Quantity > 0).ToList().Select(x => x.Code));
+            Instance.ExecuteCommand("UPDATE [@ELX_ITEMS] SET Name = NULL, U_Active = NULL WHERE Code = 'C3'");
+            Assert.Equal(new[] { "C3" }, items.Where(x => string.IsNullOrEmpty(x.Name)).ToList().Select(x => x.Code));
+            Assert.Equal(new[] { "B2", "C3" }, items.Where(x => !x.Active).ToList().Select(x => x.Code).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void DatesKeepTheirYearUnderAnotherCalendar()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal("A1", Instance.ObjectGenerator<Item>().AsQueryable().Where(x => x.Date == new DateTime(2020, 3, 4)).ToList().Single().Code);
+                var command = new DataLayerCommand("SELECT Code FROM [@ELX_ITEMS] WHERE U_Date = @Date");
+                command.AddParameter("@Date", new DateTime(2021, 5, 6));
+                Assert.Equal("B2", Instance.GetValueAsString(command));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -97,5 +97,24 @@ namespace SBO.Tests
             Assert.Equal(3, Instance.GetValueAsInteger("SELECT COUNT(*) FROM [@ELX_ITEMS]"));
             Assert.Equal(3, Instance.GetValueAsInteger("SELECT COUNT(*) FROM [@ELX_ITEMS]"));
         }
+
+        [Fact]
+        public void WithoutLongLivedConnectionsATransactionKeepsItsConnectionThroughTheLines()
+        {
+            var marker = Path.Combine(Path.GetDirectoryName(typeof(HanaDataLayerProvider).Assembly.Location), "DISABLE_LONG_LIVED_CONNECTIONS.txt");
+            File.WriteAllText(marker, "");
+            try
+            {
+                Instance.BeginTransaction();
+                Instance.ExecuteCommand("DELETE FROM [@ELX_ITEMS] WHERE Code = 'A1'");
+                Assert.Equal("C3", Instance.ObjectGenerator<Order>().GetRecords().Single(x => x.DocEntry == 2).Lines.Single().ItemCode);
+                Instance.CommitTransaction();
+            }
+            finally
+            {
+                File.Delete(marker);
+            }
+            Assert.Equal(2, Instance.GetValueAsInteger("SELECT COUNT(*) FROM [@ELX_ITEMS]"));
+        }
     }
 }

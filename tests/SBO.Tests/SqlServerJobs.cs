@@ -53,6 +53,8 @@ namespace SBO.Tests
             Assert.Equal("Data Source=" + Server + ";Initial Catalog=SBOTEST;User Id=sa;Password=secret;", Connection().GetConnectionString);
             Assert.Equal("Data Source=srv;Initial Catalog=SBOTEST;Integrated Security = SSPI;",
                 new AdoNetDataLayerProviderConnectionInformation("srv", "SBOTEST", "sa", "secret", true).GetConnectionString);
+            var password = new AdoNetDataLayerProviderConnectionInformation(Server, "SBOTEST", "sa", "se;cr=et", false);
+            Assert.Equal(1, new DataLayerInstance(new AdoNetDataLayerProvider(password)).GetValueAsInteger(new DataLayerCommand("SELECT 1")));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using Boyum.TSQLToHANA;
 
@@ -83,7 +84,7 @@ namespace SBO.DataAccess
                             // NVARCHAR(0) is not valid. For example, "abc" is declared as
                             // NVARCHAR(3).
                             int length = parameter.Value.ToString().Length;
-                            buffer.AppendLine("DECLARE " + name + " NVARCHAR(" + (length == 0 ? 1 : length) + ");");
+                            buffer.AppendLine("DECLARE " + name + " NVARCHAR(" + (length == 0 ? "1" : length > 4000 ? "MAX" : length.ToString(CultureInfo.InvariantCulture)) + ");");
                             // Single quotes are doubled so the value stays one N'...' literal. For
                             // example, O'Neil becomes N'O''Neil'.
                             buffer.AppendLine("SET " + name + " = N'" + parameter.Value.ToString().Replace("'", "''") + "';");
@@ -119,12 +120,12 @@ namespace SBO.DataAccess
                                     // becomes '20150305'.
                                     buffer.AppendLine("SET " + name + " = '" +
                                              Convert.ToDateTime(parameter.Value, CultureInfo.InvariantCulture)
-                                                 .ToString("yyyyMMdd") + "';");
+                                                 .ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "';");
                                     break;
                                 case DateTimeParameterOptions.DateAndTime:
                                     buffer.AppendLine("SET " + name + " = '" +
                                              Convert.ToDateTime(parameter.Value, CultureInfo.InvariantCulture)
-                                                 .ToString("yyyyMMdd HH:mm:ss:fff") + "';");
+                                                 .ToString("yyyyMMdd HH:mm:ss:fff", CultureInfo.InvariantCulture) + "';");
                                     break;
                                 default:
                                     throw new ArgumentOutOfRangeException();
@@ -176,7 +177,7 @@ namespace SBO.DataAccess
                             string s = (string)param.Value;
                             // The nvarchar length uses a minimum of 1, for the same reason as in
                             // the DECLARE form.
-                            parameterDeclaration = string.Format("{0} nvarchar({1})", param.Name, s.Length == 0 ? 1 : s.Length);
+                            parameterDeclaration = string.Format("{0} nvarchar({1})", param.Name, s.Length == 0 ? "1" : s.Length > 4000 ? "MAX" : s.Length.ToString(CultureInfo.InvariantCulture));
                             exec = string.Format("{0}=N'{1}'", param.Name, s.Replace("'", "''"));
                             break;
                         case DataLayerCommandParameterType.Integer:
@@ -200,10 +201,10 @@ namespace SBO.DataAccess
                             switch (param.DateTimeOptions)
                             {
                                 case DateTimeParameterOptions.DateOnly:
-                                    exec = string.Format("{0}='{1}'", param.Name, dt.ToString("yyyyMMdd"));
+                                    exec = string.Format("{0}='{1}'", param.Name, dt.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
                                     break;
                                 case DateTimeParameterOptions.DateAndTime:
-                                    exec = string.Format("{0}='{1}'", param.Name, dt.ToString("yyyyMMdd HH:mm:ss:fff"));
+                                    exec = string.Format("{0}='{1}'", param.Name, dt.ToString("yyyyMMdd HH:mm:ss:fff", CultureInfo.InvariantCulture));
                                     break;
                                 default:
                                     throw new ArgumentOutOfRangeException();
@@ -244,9 +245,10 @@ namespace SBO.DataAccess
                 // Replace parameters in order from the longest name of the single parameter
                 // to prevent accidential parameter substitution in parameter names of similiar naming
                 var orderedParameters = Parameters.OrderByDescending(x => x.Name.Length);
+                var literals = new Dictionary<string, string>();
 
-                // Because replacement is plain text substitution, a parameter name can also match
-                // inside string literals or longer identifiers in the SQL.
+                // Because matching is plain text, a parameter name can also match inside string
+                // literals or longer identifiers in the SQL.
                 foreach (IDataLayerCommandParameter parameter in orderedParameters)
                 {
                     string name = parameter.Name;
@@ -258,20 +260,16 @@ namespace SBO.DataAccess
                     {
                         case DataLayerCommandParameterType.String:
                             // Quotes in the value are doubled so the inlined literal stays closed.
-                            hanaCommandText = hanaCommandText.Replace(name,
-                                "N'" + parameter.Value.ToString().Replace("'", "''") + "'");
+                            literals[name] = "N'" + parameter.Value.ToString().Replace("'", "''") + "'";
                             break;
                         case DataLayerCommandParameterType.Integer:
-                            hanaCommandText = hanaCommandText.Replace(name,
-                                Convert.ToInt32(parameter.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
+                            literals[name] = Convert.ToInt32(parameter.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                             break;
                         case DataLayerCommandParameterType.Double:
-                            hanaCommandText = hanaCommandText.Replace(name,
-                                Convert.ToDouble(parameter.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
+                            literals[name] = Convert.ToDouble(parameter.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                             break;
                         case DataLayerCommandParameterType.Decimal:
-                            hanaCommandText = hanaCommandText.Replace(name,
-                                Convert.ToDecimal(parameter.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
+                            literals[name] = Convert.ToDecimal(parameter.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                             break;
                         case DataLayerCommandParameterType.DateTime:
                             switch (parameter.DateTimeOptions)
@@ -279,14 +277,14 @@ namespace SBO.DataAccess
                                 case DateTimeParameterOptions.DateOnly:
                                     // The date format matches the SQL Server renderings, so both
                                     // engines receive the same literal.
-                                    hanaCommandText = hanaCommandText.Replace(name, "'" +
-                                                                                    Convert.ToDateTime(parameter.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd") +
-                                                                                    "'");
+                                    literals[name] = "'" +
+                                                                                    Convert.ToDateTime(parameter.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd", CultureInfo.InvariantCulture) +
+                                                                                    "'";
                                     break;
                                 case DateTimeParameterOptions.DateAndTime:
-                                    hanaCommandText = hanaCommandText.Replace(name, "'" +
-                                                                                    Convert.ToDateTime(parameter.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd HH:mm:ss:fff") +
-                                                                                    "'");
+                                    literals[name] = "'" +
+                                                                                    Convert.ToDateTime(parameter.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd HH:mm:ss:fff", CultureInfo.InvariantCulture) +
+                                                                                    "'";
                                     break;
                                 default:
                                     throw new ArgumentOutOfRangeException();
@@ -296,7 +294,9 @@ namespace SBO.DataAccess
                             throw new ArgumentOutOfRangeException();
                     }
                 }
-                return hanaCommandText;
+                // One pass puts every literal in, so a value that holds another parameter's name
+                // is not replaced again.
+                return Regex.Replace(hanaCommandText, string.Join("|", literals.Keys.OrderByDescending(x => x.Length).Select(Regex.Escape)), m => literals[m.Value]);
             }
         }
     }

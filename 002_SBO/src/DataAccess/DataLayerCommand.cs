@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SBO.DataAccess
 {
@@ -94,11 +95,11 @@ namespace SBO.DataAccess
                     {
                         case DataLayerCommandParameterType.String:
                             // Sizes NVARCHAR to the value length, using 1 for an empty string
-                            // because NVARCHAR(0) is not valid. The length is taken before quotes
-                            // are doubled, so the value it's gives NVARCHAR(4) and SET @p =
-                            // N'it''s'.
+                            // because NVARCHAR(0) is not valid, and MAX above 4000, the largest
+                            // size. The length is taken before quotes are doubled, so the value
+                            // it's gives NVARCHAR(4) and SET @p = N'it''s'.
                             var length = p.Value.ToString().Length;
-                            newCommand.AppendLine("DECLARE " + pName + " NVARCHAR(" + (length == 0 ? 1 : length) + ");");
+                            newCommand.AppendLine("DECLARE " + pName + " NVARCHAR(" + (length == 0 ? "1" : length > 4000 ? "MAX" : length.ToString(CultureInfo.InvariantCulture)) + ");");
                             newCommand.AppendLine("SET " + pName + " = N'" + p.Value.ToString().Replace("'","''") + "';");
                             break;
                         
@@ -199,7 +200,7 @@ namespace SBO.DataAccess
                             // An empty string gets nvarchar(1), as in the declaration form. For
                             // example, @Code holding it's gives the declaration @Code nvarchar(4)
                             // and the assignment @Code=N'it''s'.
-                            paramAlias = string.Format("{0} nvarchar({1})", p.Name, stringvalue.Length == 0 ? 1 : stringvalue.Length);
+                            paramAlias = string.Format("{0} nvarchar({1})", p.Name, stringvalue.Length == 0 ? "1" : stringvalue.Length > 4000 ? "MAX" : stringvalue.Length.ToString(CultureInfo.InvariantCulture));
                             paramValue = p.Name + "=N'" + stringvalue.Replace("'", "''") + "'";
                             break;
                         
@@ -268,9 +269,10 @@ namespace SBO.DataAccess
                     return newCommand;
                 }
                 
-                // Longer names are replaced first so that a name that is the prefix of another
-                // cannot break it. With @Doc and @DocEntry, replacing @Doc first would turn
+                // Longer names are tried first so that a name that is the prefix of another
+                // cannot break it. With @Doc and @DocEntry, matching @Doc first would turn
                 // @DocEntry into the @Doc literal followed by Entry.
+                var literals = new Dictionary<string, string>();
                 foreach (var p in Parameters.OrderByDescending(x => x.Name.Length))
                 {
                     var pName = p.Name;
@@ -282,24 +284,24 @@ namespace SBO.DataAccess
                     switch (p.ParameterType)
                     {
                         case DataLayerCommandParameterType.String:
-                            // string.Replace is ordinal and replaces every occurrence, so each use
+                            // The match is ordinal and takes every occurrence, so each use
                             // of the name in the converted text gets the same literal; quotes in
                             // the value are doubled as in the other forms.
-                            newCommand = newCommand.Replace(pName, "N'" + p.Value.ToString().Replace("'", "''") + "'");
+                            literals[pName] = "N'" + p.Value.ToString().Replace("'", "''") + "'";
                             break;
                         
                         case DataLayerCommandParameterType.Integer:
                             // Numbers go in unquoted, formatted with the invariant culture, just
                             // as in the SET statements of the declaration form.
-                            newCommand = newCommand.Replace(pName, Convert.ToInt32(p.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
+                            literals[pName] = Convert.ToInt32(p.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                             break;
                         
                         case DataLayerCommandParameterType.Double:
-                            newCommand = newCommand.Replace(pName, Convert.ToDouble(p.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
+                            literals[pName] = Convert.ToDouble(p.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                             break;
                         
                         case DataLayerCommandParameterType.Decimal:
-                            newCommand = newCommand.Replace(pName, Convert.ToDecimal(p.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
+                            literals[pName] = Convert.ToDecimal(p.Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                             break;
                         
                         case DataLayerCommandParameterType.DateTime:
@@ -309,10 +311,10 @@ namespace SBO.DataAccess
                                 case DateTimeParameterOptions.DateOnly:
                                     // Dates become quoted literals in the same yyyyMMdd or
                                     // yyyyMMdd HH:mm:ss:fff text used by the other two forms.
-                                    newCommand = newCommand.Replace(pName, "'" + Convert.ToDateTime(p.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "'");
+                                    literals[pName] = "'" + Convert.ToDateTime(p.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "'";
                                     break;
                                 case DateTimeParameterOptions.DateAndTime:
-                                    newCommand = newCommand.Replace(pName, "'" + Convert.ToDateTime(p.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd HH:mm:ss:fff", CultureInfo.InvariantCulture) + "'");
+                                    literals[pName] = "'" + Convert.ToDateTime(p.Value, CultureInfo.InvariantCulture).ToString("yyyyMMdd HH:mm:ss:fff", CultureInfo.InvariantCulture) + "'";
                                     break;
                                 default:
                                     throw new ArgumentOutOfRangeException("dateTimeOptions");
@@ -325,7 +327,9 @@ namespace SBO.DataAccess
                     }
                 }
 
-                return newCommand;
+                // One pass puts every literal in, so a value that holds another parameter's name,
+                // such as an e-mail address, is not replaced again.
+                return Regex.Replace(newCommand, string.Join("|", literals.Keys.OrderByDescending(x => x.Length).Select(Regex.Escape)), m => literals[m.Value]);
             }
         }
 

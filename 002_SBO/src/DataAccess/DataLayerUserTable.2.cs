@@ -219,11 +219,11 @@ namespace SBO.DataAccess
             foreach (ObjectGeneratorHelper.SubObjectMap subObjectMap in subObjectMaps)
             {
                 // Throws NullReferenceException if a sub-object property is null. Inherited
-                // identifiers are left out here, and the values are still read from the parent
-                // object.
-                List<ObjectGeneratorHelper.PropertyMap> subPropertyMap = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(subObjectMap.PropertyInfo.GetValue(@object, null).GetType(), B1PropertyIdentifierType.Field, includeInheritedPropertyIdentifiers: false);
+                // identifiers are left out here, and the values are read from the sub-object.
+                object subObject = subObjectMap.PropertyInfo.GetValue(@object, null);
+                List<ObjectGeneratorHelper.PropertyMap> subPropertyMap = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(subObject.GetType(), B1PropertyIdentifierType.Field, includeInheritedPropertyIdentifiers: false);
 
-                GetParts(@object, option, subPropertyMap, partsOfInsertStatement, nextGuid);
+                GetParts((IB1Object)subObject, option, subPropertyMap, partsOfInsertStatement, nextGuid);
             }
 
             // When a type maps only Code, the guid option still needs a Name, so the same SqlValue
@@ -286,7 +286,7 @@ namespace SBO.DataAccess
 
                             // Dates render as 'yyyyMMdd' with the time of day dropped, for example
                             // '20240105'.
-                            return string.Format("'{0}'", ((DateTime)Value).ToString("yyyyMMdd"));
+                            return string.Format("'{0}'", ((DateTime)Value).ToString("yyyyMMdd", CultureInfo.InvariantCulture));
 
                         case B1ValueType.B1Time:
                             B1Time time = (B1Time) Value;

@@ -706,10 +706,12 @@ namespace SBO.DataAccess.AdoNet
         try
         {
           // Unlike commit, there is no validity check here. Rolling back must still release the
-          // connection and clear the context after the transaction has already been broken.
+          // connection and clear the context after the transaction has already been broken, when
+          // the transaction has no connection left and is not rolled back again.
           using (SqlConnection connection = _transactionContext.Connection)
           {
-            _transactionContext.Transaction.Rollback();
+            if (_transactionContext.Transaction.Connection != null)
+              _transactionContext.Transaction.Rollback();
             connection.Close();
             connection.Dispose();
             _transactionContext.Transaction.Dispose();

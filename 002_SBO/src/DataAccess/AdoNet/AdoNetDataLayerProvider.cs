@@ -783,7 +783,9 @@ namespace SBO.DataAccess.AdoNet
                 {
                     try
                     {
-                        _transactionContext.Transaction.Rollback();
+                        // A transaction that the server has already rolled back has no connection
+                        // left, and rolling it back again would throw over the caller's error.
+                        if (_transactionContext.Transaction.Connection != null) _transactionContext.Transaction.Rollback();
                         connection.Close();
                         connection.Dispose();
                         _transactionContext.Transaction.Dispose();
@@ -959,7 +961,9 @@ namespace SBO.DataAccess.AdoNet
             }
 
             // Loads the lines of every registered sub-object, one query per line table, after the
-            // header rows are exhausted.
+            // header rows are exhausted. The reader is closed first, since in a transaction the
+            // line queries run on its connection.
+            reader.Close();
             CollectSubTableFromLineMap(linesMaps);
         }
 

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text;
 
 namespace SBO.DataAccess.AdoNet
@@ -27,19 +28,21 @@ namespace SBO.DataAccess.AdoNet
 
                 if (UseIntegratedSecurity)
                 {
-                    builder.AppendFormat("Data Source={0};", Server);
-                    builder.AppendFormat("Initial Catalog={0};", Database);
+                    DbConnectionStringBuilder.AppendKeyValuePair(builder, "Data Source", Server);
+                    DbConnectionStringBuilder.AppendKeyValuePair(builder, "Initial Catalog", Database);
+                    builder.Append(';');
                     // SSPI means the Windows identity of the running process is used for login.
                     builder.AppendFormat("Integrated Security = SSPI;");
                 }
                 else
                 {
-                    // Values are inserted as they are, with no quoting, so a server, database or
-                    // credential that contains a semicolon would split into extra keys.
-                    builder.AppendFormat("Data Source={0};", Server);
-                    builder.AppendFormat("Initial Catalog={0};", Database);
-                    builder.AppendFormat("User Id={0};", Username);
-                    builder.AppendFormat("Password={0};", Password);
+                    // Values are quoted where they need it, so a server, database or credential
+                    // that contains a semicolon or an equals sign stays one value.
+                    DbConnectionStringBuilder.AppendKeyValuePair(builder, "Data Source", Server);
+                    DbConnectionStringBuilder.AppendKeyValuePair(builder, "Initial Catalog", Database);
+                    DbConnectionStringBuilder.AppendKeyValuePair(builder, "User Id", Username);
+                    DbConnectionStringBuilder.AppendKeyValuePair(builder, "Password", Password);
+                    builder.Append(';');
                 }
 
                 return builder.ToString();

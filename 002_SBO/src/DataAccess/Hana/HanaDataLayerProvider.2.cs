@@ -1243,9 +1243,9 @@ namespace SBO.DataAccess.Hana
 
             // Restricts lines to the loaded headers. Each key becomes an N'...' literal with
             // quotes doubled, for example N'A1',N'B2'. Because the keys are the upper-cased header
-            // values, the lines column must compare equal to that form.
+            // values, the lines column is upper-cased too.
             var resultKeys = string.Join(",", results.Keys.Select(x => string.Format("N'{0}'", x.Replace("'", "''"))).ToArray());
-            sql.AppendFormat(" WHERE \"{0}\".\"{1}\" IN ({2})", subTableMap.Uid, subTableMap.LinesPropertyUidToMatch, resultKeys);
+            sql.AppendFormat(" WHERE UPPER(\"{0}\".\"{1}\") IN ({2})", subTableMap.Uid, subTableMap.LinesPropertyUidToMatch, resultKeys);
             return sql;
         }
 

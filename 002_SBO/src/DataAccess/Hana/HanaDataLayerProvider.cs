@@ -513,7 +513,7 @@ namespace SBO.DataAccess.Hana
                             case DateTimeParameterOptions.DateOnly:
                                 // Only a date part is written, as a quoted yyyy-MM-dd literal; the
                                 // time of day is dropped.
-                                literal = "'" + ((DateTime)parameter.Value).ToString("yyyy-MM-dd") + "'";
+                                literal = "'" + ((DateTime)parameter.Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
                                 break;
                             case DateTimeParameterOptions.DateAndTime:
                                 // A parameter that asks for date and time always throws here,
@@ -1688,6 +1688,7 @@ namespace SBO.DataAccess.Hana
             var commandBehaviour = GetNonTransactionBehaviour();
             if (_transaction != null)
             {
+                commandBehaviour = CommandBehavior.Default;
                 var command = new OdbcCommand(sqlLines.ToString(), _transaction.Connection, _transaction) { CommandTimeout = CommandTimeout };
                 var reader = command.ExecuteReader(commandBehaviour);
                 try

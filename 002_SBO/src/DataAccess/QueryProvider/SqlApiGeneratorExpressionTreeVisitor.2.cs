@@ -126,7 +126,10 @@ namespace SBO.DataAccess.QueryProvider
         {
             _expression.Append("(");
 
-            Visit(expression.Left);
+            // A boolean field compared with a value is written bare, without the = N'Y' that it
+            // gets when it stands alone as a condition.
+            var isComparison = expression.NodeType == ExpressionType.Equal || expression.NodeType == ExpressionType.NotEqual;
+            if (isComparison && expression.Left is MemberExpression left) HandleFieldDeclaration(left); else Visit(expression.Left);
 
             switch (expression.NodeType)
             {
@@ -163,7 +166,7 @@ namespace SBO.DataAccess.QueryProvider
                     break;
             }
 
-            Visit(expression.Right);
+            if (isComparison && expression.Right is MemberExpression right) HandleFieldDeclaration(right); else Visit(expression.Right);
 
             _expression.Append(")");
 
@@ -179,13 +182,15 @@ namespace SBO.DataAccess.QueryProvider
 
             if (memberExpression != null)
             {
+                if (expression.NodeType == ExpressionType.Not)
+                    _expression.Append(_isHanaConnection ? "IFNULL(" : "ISNULL(");
                 HandleFieldDeclaration(memberExpression);
 
-                // Only Not on a member adds a comparison. A bare boolean member inside a unary
-                // gets no "= N'Y'", because HandleFieldDeclaration is called directly rather than
-                // VisitMember.
+                // Only Not on a member adds a comparison, over the field with null read as empty.
+                // A bare boolean member inside a unary gets no "= N'Y'", because
+                // HandleFieldDeclaration is called directly rather than VisitMember.
                 if (expression.NodeType == ExpressionType.Not)
-                    _expression.Append(" <> N'Y'");
+                    _expression.Append(", N'') <> N'Y'");
 
                 return expression;
             }
@@ -195,7 +200,7 @@ namespace SBO.DataAccess.QueryProvider
                 if (methodCallExpression.Method.Name == "IsNullOrEmpty")
                     HandleIsNullOrEmpty(expression.NodeType == ExpressionType.Not, methodCallExpression);
                 else
-                    throw new ArgumentOutOfRangeException("Unknown MethodCallExpression VisitUnary: " + expression.Method.Name);
+                    throw new ArgumentOutOfRangeException("Unknown MethodCallExpression VisitUnary: " + methodCallExpression.Method.Name);
 
                 return expression;
             }
@@ -244,9 +249,9 @@ namespace SBO.DataAccess.QueryProvider
                 else if (expression.Type == typeof(bool))
                     _expression.AppendFormat(" " + ((bool) expression.Value ? "N'Y'" : "N'N'"));
                 else if (expression.Type == typeof(DateTime))
-                    _expression.AppendFormat(" '" + ((DateTime) expression.Value).ToString("yyyy-MM-dd") + "'");
+                    _expression.AppendFormat(" '" + ((DateTime) expression.Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'");
                 else
-                    _expression.Append(" N'" + expression.Value.ToString().Replace("'", "''") + "'");   
+                    _expression.Append(" N'" + Convert.ToString(expression.Value).Replace("'", "''") + "'");   
             }
             else
             {
@@ -265,7 +270,7 @@ namespace SBO.DataAccess.QueryProvider
                 else if (expression.Type == typeof (DateTime))
                     _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, Convert.ToDateTime(expression.Value), DateTimeParameterOptions.DateOnly));
                 else
-                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, expression.Value.ToString()));
+                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, Convert.ToString(expression.Value)));
 
                 _paramaterCounter.Counter++;
 
@@ -286,9 +291,9 @@ namespace SBO.DataAccess.QueryProvider
 
                 _expression.Append(" ");
                 Visit(expression.Object);
-                _expression.Append(" LIKE '%");
-                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''"));
-                _expression.Append("%'");
+                _expression.Append(" LIKE N'%");
+                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
 
@@ -300,9 +305,9 @@ namespace SBO.DataAccess.QueryProvider
 
                 _expression.Append(" ");
                 Visit(expression.Object);
-                _expression.Append(" LIKE '");
-                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''"));
-                _expression.Append("%'");
+                _expression.Append(" LIKE N'");
+                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
 
@@ -314,9 +319,9 @@ namespace SBO.DataAccess.QueryProvider
 
                 _expression.Append(" ");
                 Visit(expression.Object);
-                _expression.Append(" LIKE '%");
-                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''"));
-                _expression.Append("'");
+                _expression.Append(" LIKE N'%");
+                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append("' ESCAPE '\\'");
                 return expression;
             }
 
@@ -353,8 +358,8 @@ namespace SBO.DataAccess.QueryProvider
 
             _expression.AppendFormat(" (");
 
-            // SQL Server DATALENGTH of null is null, and null = 0 is not true; HANA wraps the
-            // field in IFNULL so that null counts as empty there.
+            // The field is wrapped in IFNULL on HANA and ISNULL on SQL Server, so that null counts
+            // as empty on both.
             _expression.AppendFormat(_isHanaConnection ? " LENGTH" : " DATALENGTH");
 
             _expression.AppendFormat("(");
@@ -370,7 +375,11 @@ namespace SBO.DataAccess.QueryProvider
                 _expression.AppendFormat(", N'')");
             }
             else
+            {
+                _expression.AppendFormat("ISNULL(");
                 HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
+                _expression.AppendFormat(", N'')");
+            }
 
             _expression.AppendFormat(") = 0 )");
         }

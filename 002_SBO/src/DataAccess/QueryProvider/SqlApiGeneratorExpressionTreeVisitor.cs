@@ -156,7 +156,10 @@ namespace SBO.DataAccess.QueryProvider
             // SQL precedence says. For example, a == 1 || b == 2 && c == 3 gives ((a = 1) OR ((b =
             // 2) AND (c = 3))).
             _expression.Append("(");
-            this.Visit(expression.Left);
+            // A boolean field compared with a value is written bare, without the = N'Y' that it
+            // gets when it stands alone as a condition.
+            var isComparison = expression.NodeType == ExpressionType.Equal || expression.NodeType == ExpressionType.NotEqual;
+            if (isComparison && expression.Left is MemberExpression left) HandleFieldDeclaration(left); else this.Visit(expression.Left);
 
             switch (expression.NodeType)
             {
@@ -203,7 +206,7 @@ namespace SBO.DataAccess.QueryProvider
 
                     break;
             }
-            this.Visit(expression.Right);
+            if (isComparison && expression.Right is MemberExpression right) HandleFieldDeclaration(right); else this.Visit(expression.Right);
             _expression.Append(")");
             return expression;
         }
@@ -218,13 +221,17 @@ namespace SBO.DataAccess.QueryProvider
             {
                 // Writes the bare column without the = N'Y' that VisitMember adds, so a conversion
                 // around a field inside a comparison yields just the column name.
+                if (expression.NodeType == ExpressionType.Not)
+                {
+                    _expression.Append(_isHanaConnection ? "IFNULL(" : "ISNULL(");
+                }
                 HandleFieldDeclaration(memberExpression);
 
                 if (expression.NodeType == ExpressionType.Not) 
                 {
-                    // Negated boolean field: !x.Active gives Active <> N'Y', which matches N'N'
-                    // and any other stored value.
-                    _expression.Append(" <> N'Y'");
+                    // Negated boolean field: !x.Active gives ISNULL(Active, N'') <> N'Y', which
+                    // matches N'N', null and any other stored value.
+                    _expression.Append(", N'') <> N'Y'");
                 }
             }
             else if (callExpression != null)
@@ -309,7 +316,7 @@ namespace SBO.DataAccess.QueryProvider
                 {
                     // Only the date part is kept: a value at 14:30 becomes its yyyy-MM-dd day with
                     // the time dropped.
-                    _expression.AppendFormat(" '" + ((DateTime)expression.Value).ToString("yyyy-MM-dd") + "'");
+                    _expression.AppendFormat(" '" + ((DateTime)expression.Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'");
                 }
                 else if (expression.Value != null)
                 {
@@ -381,8 +388,8 @@ namespace SBO.DataAccess.QueryProvider
         protected override Expression VisitMethodCall(MethodCallExpression expression)
         {
             // Instance string Contains puts the constant argument inside a LIKE pattern, e.g.
-            // x.Name.Contains("ab") gives Name LIKE '%ab%'. List Contains is handled in
-            // VisitSubQuery.
+            // x.Name.Contains("ab") gives Name LIKE N'%ab%' ESCAPE '\', with \, % and _ in the
+            // value escaped. List Contains is handled in VisitSubQuery.
             if (expression.Method.Name == "Contains")
             {
                 // The pattern text is built at translation time, so the argument must be a
@@ -394,10 +401,10 @@ namespace SBO.DataAccess.QueryProvider
 
                 _expression.Append(" ");
                 this.Visit(expression.Object);
-                _expression.Append(" LIKE '%");
-                // Single quotes are doubled. A null value appends nothing, giving LIKE '%%'.
-                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''"));
-                _expression.Append("%'");
+                _expression.Append(" LIKE N'%");
+                // Single quotes are doubled. A null value appends nothing, giving LIKE N'%%'.
+                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
 
@@ -410,10 +417,10 @@ namespace SBO.DataAccess.QueryProvider
 
                 _expression.Append(" ");
                 this.Visit(expression.Object);
-                // Prefix match: StartsWith("ab") gives LIKE 'ab%'.
-                _expression.Append(" LIKE '");
-                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''"));
-                _expression.Append("%'");
+                // Prefix match: StartsWith("ab") gives LIKE N'ab%'.
+                _expression.Append(" LIKE N'");
+                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
 
@@ -426,10 +433,10 @@ namespace SBO.DataAccess.QueryProvider
 
                 _expression.Append(" ");
                 this.Visit(expression.Object);
-                // Suffix match: EndsWith("ab") gives LIKE '%ab'.
-                _expression.Append(" LIKE '%");
-                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''"));
-                _expression.Append("'");
+                // Suffix match: EndsWith("ab") gives LIKE N'%ab'.
+                _expression.Append(" LIKE N'%");
+                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append("' ESCAPE '\\'");
                 return expression;
             }
 
@@ -471,8 +478,8 @@ namespace SBO.DataAccess.QueryProvider
                 _expression.AppendFormat(" NOT ");
             }
             _expression.AppendFormat(" (");
-            // HANA measures LENGTH over IFNULL(column, N''), so null and empty both give 0. The
-            // other engine takes DATALENGTH of the column itself.
+            // HANA measures LENGTH over IFNULL(column, N''), the other engine DATALENGTH over
+            // ISNULL(column, N''), so null and empty both give 0.
             _expression.AppendFormat(_isHanaConnection ? " LENGTH" : " DATALENGTH");
             _expression.AppendFormat("(");
             if (_isHanaConnection)
@@ -485,7 +492,9 @@ namespace SBO.DataAccess.QueryProvider
             }
             else 
             {
+                _expression.AppendFormat("ISNULL(");
                 HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
+                _expression.AppendFormat(", N'')");
             }
             _expression.AppendFormat(") = 0 )");
         }

@@ -9,6 +9,7 @@ using System;
 using System.Linq.Expressions;
 using Remotion.Linq;
 using Remotion.Linq.Clauses;
+using Remotion.Linq.Clauses.ResultOperators;
 
 namespace SBO.DataAccess.QueryProvider
 {
@@ -50,6 +51,16 @@ namespace SBO.DataAccess.QueryProvider
             // order written.
             _queryParts.WhereParts.Add(whereCondition);
             base.VisitWhereClause(whereClause, queryModel, index);
+        }
+
+        public override void VisitResultOperator(ResultOperatorBase resultOperator, QueryModel queryModel, int index)
+        {
+            // All holds its own predicate; its negation finds the rows that break it.
+            if (resultOperator is AllResultOperator all)
+            {
+                _queryParts.WhereParts.Add("NOT " + this.GetSqlApiExpression(this._objectType, all.Predicate));
+            }
+            base.VisitResultOperator(resultOperator, queryModel, index);
         }
 
         public override void VisitJoinClause(JoinClause joinClause, QueryModel queryModel, int index)

@@ -62,9 +62,7 @@ namespace SBO.DataAccess.QueryProvider
                 extis.AppendFormat("FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
                 allQuery.Append(extis);
 
-                allQuery.Append("!(");
                 allQuery.Append(GetWhereCondition());
-                allQuery.Append(")");
             }
             else
             {
@@ -77,9 +75,7 @@ namespace SBO.DataAccess.QueryProvider
 
                 allQuery.Append(extis.ToString().Replace("'", "''"));
 
-                allQuery.Append("!(");
                 allQuery.Append(GetWhereCondition());
-                allQuery.Append(")");
             }
 
             // The query result is negated before it is returned.
@@ -292,7 +288,7 @@ namespace SBO.DataAccess.QueryProvider
                         var strValue = (string)preparedParameter.Value;
                         // Length is the value's length with a minimum of 1, since nvarchar(0) is
                         // not a valid type; "" gives nvarchar(1).
-                        parameterDecl = string.Format("{0} nvarchar({1})", preparedParameter.Name, strValue.Length == 0 ? 1 : strValue.Length);
+                        parameterDecl = string.Format("{0} nvarchar({1})", preparedParameter.Name, strValue.Length == 0 ? "1" : strValue.Length > 4000 ? "MAX" : strValue.Length.ToString(CultureInfo.InvariantCulture));
                         parameterStr = string.Format("{0}=N'{1}'", preparedParameter.Name, strValue.Replace("'", "''"));
                         break;
                     case DataLayerCommandParameterType.Integer:
@@ -321,10 +317,10 @@ namespace SBO.DataAccess.QueryProvider
                             case DateTimeParameterOptions.DateOnly:
                                 // yyyyMMdd is read the same way whatever the server's language or
                                 // date format is; 2nd March gives '...0302'.
-                                parameterStr = string.Format("{0}='{1}'", preparedParameter.Name, dateTimeValue.ToString("yyyyMMdd"));
+                                parameterStr = string.Format("{0}='{1}'", preparedParameter.Name, dateTimeValue.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
                                 break;
                             case DateTimeParameterOptions.DateAndTime:
-                                parameterStr = string.Format("{0}='{1}'", preparedParameter.Name, dateTimeValue.ToString("yyyyMMdd HH:mm:ss:fff"));
+                                parameterStr = string.Format("{0}='{1}'", preparedParameter.Name, dateTimeValue.ToString("yyyyMMdd HH:mm:ss:fff", CultureInfo.InvariantCulture));
                                 break;
                             default:
                                 // Only the two known date options are supported; any other value

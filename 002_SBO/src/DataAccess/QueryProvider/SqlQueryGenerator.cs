@@ -164,8 +164,8 @@ namespace SBO.DataAccess.QueryProvider
         /// <returns></returns>
         private List<object> HandleAllOperator<T>()
         {
-            // Uses the same SELECT TOP 1 1 probe as HandleAnyOperator; it differs only in the text
-            // wrapped around the WHERE part and in the negated result.
+            // Uses the same SELECT TOP 1 1 probe as HandleAnyOperator; the WHERE part also holds
+            // the negated All predicate, and the result is negated.
             var sqlToExecute = new StringBuilder();
             var classIdentifierInformation = GetInformationFromClassAttribute();
             if (_providerParams.DataLayerProvider.IsHanaConnection)
@@ -174,9 +174,7 @@ namespace SBO.DataAccess.QueryProvider
                 hanaInnerSb.AppendFormat("SELECT TOP 1 1 ");
                 hanaInnerSb.AppendFormat("FROM \"{0}\" ", classIdentifierInformation.Uid);
                 sqlToExecute.Append(hanaInnerSb);
-                sqlToExecute.Append("!(");
                 sqlToExecute.Append(GetWhereCondition(string.Empty));
-                sqlToExecute.Append(")");
             }
             else
             {
@@ -186,9 +184,7 @@ namespace SBO.DataAccess.QueryProvider
                 mssqlInnerSB.AppendFormat("SELECT TOP 1 1 ");
                 mssqlInnerSB.AppendFormat("FROM [{0}] ", classIdentifierInformation.Uid);
                 sqlToExecute.Append(mssqlInnerSB.ToString().Replace("'", "''"));
-                sqlToExecute.Append("!(");
                 sqlToExecute.Append(GetWhereCondition(string.Empty));
-                sqlToExecute.Append(")");
             }
             var results = new List<object>();
 
@@ -445,7 +441,7 @@ namespace SBO.DataAccess.QueryProvider
                         // string still declares nvarchar(1), because SQL Server does not accept a
                         // length of zero.
                         var stringValue = ((string)dataLayerCommandParameter.Value);
-                        param = $"{dataLayerCommandParameter.Name} nvarchar({(stringValue.Length == 0 ? 1 : stringValue.Length)})";
+                        param = $"{dataLayerCommandParameter.Name} nvarchar({(stringValue.Length == 0 ? "1" : stringValue.Length > 4000 ? "MAX" : stringValue.Length.ToString(CultureInfo.InvariantCulture))})";
                         paramEvaluated = $"{dataLayerCommandParameter.Name}=N'{stringValue.Replace("'", "''")}'";
                         break;
                     case DataLayerCommandParameterType.Integer:
@@ -478,10 +474,10 @@ namespace SBO.DataAccess.QueryProvider
                             // DateOnly sends yyyyMMdd, which SQL Server reads the same under any
                             // language setting; DateAndTime adds the time down to milliseconds.
                             case DateTimeParameterOptions.DateOnly:
-                                paramEvaluated = $"{dataLayerCommandParameter.Name}='{datetimeValue.ToString("yyyyMMdd")}'";
+                                paramEvaluated = $"{dataLayerCommandParameter.Name}='{datetimeValue.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}'";
                                 break;
                             case DateTimeParameterOptions.DateAndTime:
-                                paramEvaluated = $"{dataLayerCommandParameter.Name}='{datetimeValue.ToString("yyyyMMdd HH:mm:ss:fff")}'";
+                                paramEvaluated = $"{dataLayerCommandParameter.Name}='{datetimeValue.ToString("yyyyMMdd HH:mm:ss:fff", CultureInfo.InvariantCulture)}'";
                                 break;
                             default:
                                 throw new ArgumentOutOfRangeException("dateTimeOptions");
