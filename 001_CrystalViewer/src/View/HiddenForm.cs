@@ -65,7 +65,9 @@ namespace CrystalViewer.View
                 return;
             }
 
-            _pendingLastMessage += char.ConvertFromUtf32(m.WParam.ToInt32());
+            // Each message holds one UTF-16 code unit, so a surrogate pair arrives in two halves.
+            var code = m.WParam.ToInt32();
+            _pendingLastMessage += code > 0xFFFF ? char.ConvertFromUtf32(code) : ((char)code).ToString();
 
             if (!_pendingLastMessage.EndsWith(KeywordLaunch))
             {
@@ -90,6 +92,7 @@ namespace CrystalViewer.View
         private void OnReceiveMessage(string executeMessage)
         {
             var viewModel = JsonConvert.DeserializeObject<CrystalViewModel>(executeMessage);
+            CrystalDecisions.CrystalReports.Engine.ReportDocument reportDocument = null;
 
             try
             {
@@ -114,7 +117,7 @@ namespace CrystalViewer.View
                     return;
                 }
 
-                var reportDocument = CrystalReportController.GetReportDocumentEx(viewModel.CrystalReportPath, viewModel.ConnectionSettings.Server, viewModel.ConnectionSettings.Database,
+                reportDocument = CrystalReportController.GetReportDocumentEx(viewModel.CrystalReportPath, viewModel.ConnectionSettings.Server, viewModel.ConnectionSettings.Database,
                                                                                  viewModel.ConnectionSettings.DatabaseUsername, viewModel.ConnectionSettings.DatabasePassword,
                                                                                  viewModel.ConnectionSettings.UseIntegratedSecurity, viewModel.Parameters, viewModel.ConnectionSettings.DatabaseSource, true, false);
                 ReplaceSpecialKeywordsController.CheckAndReplaceSpecialTextIfRequired(reportDocument, viewModel);
@@ -142,25 +145,26 @@ namespace CrystalViewer.View
 
                         settings.Copies = 1;
                         settings.PrintRange = PrintRange.AllPages;
+                        // DefaultPageSettings gives a new object on each read, so the page settings
+                        // are read once and changed and passed on as that one object.
+                        var pageSetting = settings.DefaultPageSettings;
 
                         if (printerSettings.PapersizeWidth > 0 && printerSettings.PapersizeHeight > 0)
                         {
                             settings.PaperSizes.Add(new PaperSize("Size", printerSettings.PapersizeWidth, printerSettings.PapersizeHeight));
-                            settings.DefaultPageSettings.PaperSize = settings.PaperSizes[settings.PaperSizes.Count - 1];
+                            pageSetting.PaperSize = settings.PaperSizes[settings.PaperSizes.Count - 1];
                         }
 
                         var paperSource = new PaperSource { SourceName = printerSettings.Papersource };
                         settings.PaperSources.Add(paperSource);
-                        settings.DefaultPageSettings.PaperSource = paperSource;
+                        pageSetting.PaperSource = paperSource;
 
-                        settings.DefaultPageSettings.Margins.Left = printerSettings.Leftmargin;
-                        settings.DefaultPageSettings.Margins.Right = printerSettings.Rightmargin;
-                        settings.DefaultPageSettings.Margins.Top = printerSettings.Topmargin;
-                        settings.DefaultPageSettings.Margins.Bottom = printerSettings.Bottommargin;
-                        settings.DefaultPageSettings.Landscape = printerSettings.Landscape;
+                        pageSetting.Margins.Left = printerSettings.Leftmargin;
+                        pageSetting.Margins.Right = printerSettings.Rightmargin;
+                        pageSetting.Margins.Top = printerSettings.Topmargin;
+                        pageSetting.Margins.Bottom = printerSettings.Bottommargin;
+                        pageSetting.Landscape = printerSettings.Landscape;
                         settings.Duplex = printerSettings.Duplex;
-
-                        var pageSetting = settings.DefaultPageSettings;
 
                         reportDocument.PrintToPrinter(settings, pageSetting, false);
                         reportDocument.Close();
@@ -183,6 +187,8 @@ namespace CrystalViewer.View
             }
             catch (Exception exception)
             {
+                reportDocument?.Close();
+                reportDocument?.Dispose();
                 SendResponse(viewModel.CallerHandle, new ResultModel
                 {
                     Success = false,
