@@ -333,9 +333,8 @@ namespace SBO
 
             if (!string.IsNullOrEmpty(whereCondition))
             {
-                // The condition is passed as a format string, so any literal brace in it must be
-                // doubled or AppendFormat throws a FormatException.
-                headerSql.AppendFormat(whereCondition);
+                // The condition is appended as it is, braces included.
+                headerSql.Append(whereCondition);
             }
             return headerSql;
         }

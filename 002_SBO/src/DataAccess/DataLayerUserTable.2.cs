@@ -270,7 +270,7 @@ namespace SBO.DataAccess
 
                         case B1ValueType.Integer:
                         case B1ValueType.Enum:
-                            return string.Format("{0}", Convert.ToInt32(Value)).ToString(CultureInfo.InvariantCulture);
+                            return string.Format("{0}", Convert.ToInt32(Value).ToString(CultureInfo.InvariantCulture));
 
                         case B1ValueType.NullableInteger:
                             return string.Format("{0}", ((int)Value).ToString(CultureInfo.InvariantCulture));

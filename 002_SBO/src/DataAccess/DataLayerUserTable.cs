@@ -97,7 +97,7 @@ namespace SBO.DataAccess
                             // GetParts stores enum values as digit strings, which Convert.ToInt32
                             // parses back: an enum value 3 is stored as "3" and rendered as 3
                             // without quotes.
-                            return string.Format("{0}", Convert.ToInt32(Value)).ToString(CultureInfo.InvariantCulture);
+                            return string.Format("{0}", Convert.ToInt32(Value).ToString(CultureInfo.InvariantCulture));
 
                         case B1ValueType.NullableInteger:
                             return string.Format("{0}", ((int)Value).ToString(CultureInfo.InvariantCulture));

@@ -1200,7 +1200,7 @@ namespace SBO.DataAccess.Hana
             {
                 // whereCondition is appended verbatim after FROM, so it must start with its own
                 // WHERE or other clause.
-                sql.AppendFormat(whereCondition);
+                sql.Append(whereCondition);
             }
             return sql;
         }
