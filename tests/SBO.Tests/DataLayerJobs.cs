@@ -272,6 +272,8 @@ namespace SBO.Tests
             Assert.Equal(2, items.Count(x => x.Active));
             Assert.Equal(new[] { "B2" }, items.Where(x => x.Active == false).ToList().Select(x => x.Code));
             Assert.Equal(2, items.SkipAndTake(1, 5).Count());
+            Assert.Equal(2, items.AsQueryable().Take(2).ToList().Count);
+            Assert.Equal(1, items.AsQueryable().Skip(2).ToList().Count);
             Assert.Equal(3, items.ToList().Count);
             Assert.Equal(new[] { "A1" }, items.AsQueryable().Where(x => x.Quantity < 6).ToList().Select(x => x.Code));
             Assert.Equal(new[] { "Z9" }, items.OverrideObjectTable("@ELX_ARCHIVE").Where(x => x.Quantity > 0).ToList().Select(x => x.Code));

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Text;
 using Remotion.Linq;
 using Remotion.Linq.Clauses.ResultOperators;
@@ -64,9 +65,9 @@ namespace SBO.DataAccess.QueryProvider
                     return HandleAllOperator<T>().Select(x => (T)x);
                 }
 
-                // Skip and Take are recognised only as the first two operators and only in that
-                // order. Take alone, Skip alone, Take before Skip, or any other operator falls
-                // through to the plain query, whose SQL contains nothing for them.
+                // Skip and Take are recognised as the only operator or as the first two operators
+                // in that order. Take before Skip, or any other operator, falls through to the
+                // plain query, whose SQL contains nothing for them.
                 if (_queryModel.ResultOperators.Count >= 2)
                 {
                     //Special handling for Skip And Take
@@ -79,6 +80,16 @@ namespace SBO.DataAccess.QueryProvider
                         return HandleSkipAndTake<T>((SkipResultOperator)_queryModel.ResultOperators[0], (TakeResultOperator)_queryModel.ResultOperators[1])
                             .Select((x) => x);
                     }
+                }
+
+                // Take alone skips no rows, and Skip alone takes all that are left.
+                if (_queryModel.ResultOperators.Count == 1 && resultOperator == typeof(TakeResultOperator))
+                {
+                    return HandleSkipAndTake<T>(new SkipResultOperator(Expression.Constant(0)), (TakeResultOperator)_queryModel.ResultOperators[0]);
+                }
+                if (_queryModel.ResultOperators.Count == 1 && resultOperator == typeof(SkipResultOperator))
+                {
+                    return HandleSkipAndTake<T>((SkipResultOperator)_queryModel.ResultOperators[0], new TakeResultOperator(Expression.Constant(int.MaxValue)));
                 }
             }
 
