@@ -292,7 +292,7 @@ namespace SBO.DataAccess.QueryProvider
                 _expression.Append(" ");
                 Visit(expression.Object);
                 _expression.Append(" LIKE N'%");
-                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append(EscapeLikeValue(containedValue.Value));
                 _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
@@ -306,7 +306,7 @@ namespace SBO.DataAccess.QueryProvider
                 _expression.Append(" ");
                 Visit(expression.Object);
                 _expression.Append(" LIKE N'");
-                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append(EscapeLikeValue(containedValue.Value));
                 _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
@@ -320,7 +320,7 @@ namespace SBO.DataAccess.QueryProvider
                 _expression.Append(" ");
                 Visit(expression.Object);
                 _expression.Append(" LIKE N'%");
-                _expression.Append(Convert.ToString(containedValue.Value).Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append(EscapeLikeValue(containedValue.Value));
                 _expression.Append("' ESCAPE '\\'");
                 return expression;
             }
@@ -349,6 +349,14 @@ namespace SBO.DataAccess.QueryProvider
                 return expression;
             }
             return base.VisitMethodCall(expression);
+        }
+
+        /// <summary>
+        /// The value as LIKE pattern text: quotes doubled, and \, % and _ escaped for ESCAPE '\'.
+        /// </summary>
+        private static string EscapeLikeValue(object value)
+        {
+            return Convert.ToString(value).Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
         }
 
         private void HandleIsNullOrEmpty(bool isNotExpression, MethodCallExpression methodCallExpression)

@@ -403,7 +403,7 @@ namespace SBO.DataAccess.QueryProvider
                 this.Visit(expression.Object);
                 _expression.Append(" LIKE N'%");
                 // Single quotes are doubled. A null value appends nothing, giving LIKE N'%%'.
-                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append(EscapeLikeValue(constantExpression.Value));
                 _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
@@ -419,7 +419,7 @@ namespace SBO.DataAccess.QueryProvider
                 this.Visit(expression.Object);
                 // Prefix match: StartsWith("ab") gives LIKE N'ab%'.
                 _expression.Append(" LIKE N'");
-                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append(EscapeLikeValue(constantExpression.Value));
                 _expression.Append("%' ESCAPE '\\'");
                 return expression;
             }
@@ -435,7 +435,7 @@ namespace SBO.DataAccess.QueryProvider
                 this.Visit(expression.Object);
                 // Suffix match: EndsWith("ab") gives LIKE N'%ab'.
                 _expression.Append(" LIKE N'%");
-                _expression.Append(constantExpression.Value?.ToString().Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_"));
+                _expression.Append(EscapeLikeValue(constantExpression.Value));
                 _expression.Append("' ESCAPE '\\'");
                 return expression;
             }
@@ -469,6 +469,15 @@ namespace SBO.DataAccess.QueryProvider
             }
 
             return base.VisitMethodCall(expression);
+        }
+
+        /// <summary>
+        /// The value as LIKE pattern text: quotes doubled, and \, % and _ escaped for ESCAPE '\'.
+        /// Null gives null, which appends nothing.
+        /// </summary>
+        private static string EscapeLikeValue(object value)
+        {
+            return value?.ToString().Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
         }
 
         private void HandleIsNullOrEmpty(bool isNotExpression, MethodCallExpression methodCallExpression)
