@@ -10,7 +10,6 @@ using SBO;
 using SBO.DataAccess;
 using SBO.DataAccess.AdoNet;
 using SBO.DataAccess.Hana;
-using SBO.DataAccess.QueryProvider;
 
 namespace CrystalViewer.Control
 {
@@ -35,7 +34,7 @@ namespace CrystalViewer.Control
             var translations = new List<TranslationEntry>();
             try
             {
-                translations = ((SqlRepository<TranslationEntry>)GetDtInstance(viewModel).ObjectGenerator<TranslationEntry>()).Where(x => x.LanguageId == viewModel.Language || x.LanguageId== "E").ToList();
+                translations = GetDataLayerInstance(viewModel).ObjectGenerator<TranslationEntry>().Where(x => x.LanguageId == viewModel.Language || x.LanguageId== "E").ToList();
             }
             catch
             {
@@ -92,7 +91,7 @@ namespace CrystalViewer.Control
                 }
                 if (textToCheck == "companyname")
                 {
-                    textObject.Text = GetDtInstance(viewModel).ObjectGenerator<CompanyInformation>().GetRecords().First().CompanyName;
+                    textObject.Text = GetDataLayerInstance(viewModel).ObjectGenerator<CompanyInformation>().GetRecords().First().CompanyName;
                 }
 
                 var replacedText = ReplaceSpecialKeywords(textObject?.Name, textToCheck, allTranslations, viewModel);
@@ -204,7 +203,7 @@ namespace CrystalViewer.Control
             return "\"" + matchingTranslation.Translation + "\"";
         }
 
-        private static DataLayerInstance GetDtInstance(CrystalViewModel model)
+        private static DataLayerInstance GetDataLayerInstance(CrystalViewModel model)
         {
             var connectionInformation = model.ConnectionSettings;
 

@@ -21,7 +21,6 @@ namespace CrystalViewer.View
             }
             catch
             {
-                return;
             }
         }
 

@@ -13,7 +13,7 @@ namespace CrystalViewer.View
 {
     public class HiddenForm : Form
     {
-        #region PInvoke Methdos
+        #region PInvoke Methods
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern int SendMessage(int hWnd, int msg, int wParam, IntPtr lParam);
@@ -125,13 +125,13 @@ namespace CrystalViewer.View
                 switch (viewModel.Action)
                 {
                     case ActionType.View:
-                        var t = new Thread(new ThreadClass
+                        var viewerThread = new Thread(new ViewerWindowOpener
                         {
                             ReportDocument = reportDocument,
                             CallerHandle = viewModel.CallerHandle
                         }.OpenWindow);
-                        t.SetApartmentState(ApartmentState.STA);
-                        t.Start();
+                        viewerThread.SetApartmentState(ApartmentState.STA);
+                        viewerThread.Start();
                         break;
 
                     case ActionType.Print:
@@ -206,7 +206,7 @@ namespace CrystalViewer.View
             }
         }
 
-        private class ThreadClass
+        private class ViewerWindowOpener
         {
             private CrystalDecisions.CrystalReports.Engine.ReportDocument _reportDocument;
             public CrystalDecisions.CrystalReports.Engine.ReportDocument ReportDocument { set { _reportDocument = value; } }
