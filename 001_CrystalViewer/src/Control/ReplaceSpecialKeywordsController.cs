@@ -50,29 +50,29 @@ namespace CrystalViewer.Control
 
         private static void ReplaceCrystalText(ReportDocument reportDocument, List<TranslationEntry> allTranslations, CrystalViewModel viewModel)
         {
-            foreach (FormulaFieldDefinition formularField in reportDocument.DataDefinition.FormulaFields)
+            foreach (FormulaFieldDefinition formulaField in reportDocument.DataDefinition.FormulaFields)
             {
-                var formulaName = formularField?.FormulaName;
+                var formulaName = formulaField?.FormulaName;
                 if (formulaName != null)
                 {
-                    var replacedText = ReplaceSpecialKeywords(formulaName.Replace("{", string.Empty).Replace("}", string.Empty), formularField.Text, allTranslations, viewModel);
+                    var replacedText = ReplaceSpecialKeywords(formulaName.Replace("{", string.Empty).Replace("}", string.Empty), formulaField.Text, allTranslations, viewModel);
                     if (!string.IsNullOrEmpty(replacedText))
                     {
-                        formularField.Text = replacedText;
+                        formulaField.Text = replacedText;
                     }
                 }
 
-                var formularText = formularField?.Text;
+                var formulaText = formulaField?.Text;
 
-                if (string.IsNullOrEmpty(formularText))
+                if (string.IsNullOrEmpty(formulaText))
                 {
                     continue;
                 }
 
-                var formatText = ReplaceFormularText(formularText, allTranslations, viewModel);
+                var formatText = ReplaceFormulaText(formulaText, allTranslations, viewModel);
                 if (!string.IsNullOrEmpty(formatText))
                 {
-                    formularField.Text = formatText;
+                    formulaField.Text = formatText;
                 }
             }
 
@@ -104,39 +104,39 @@ namespace CrystalViewer.Control
 
         #endregion CrystalViewer
 
-        private static string ReplaceFormularText(string formularText, List<TranslationEntry> translations, CrystalViewModel viewModel)
+        private static string ReplaceFormulaText(string formulaText, List<TranslationEntry> translations, CrystalViewModel viewModel)
         {
             var wordMatched = false;
 
             var matchedSpr = new Regex(SprRegex);
-            var matchedToTranslateForFormular = formularText;
+            var matchedToTranslateForFormula = formulaText;
 
-            while (matchedSpr.IsMatch(matchedToTranslateForFormular))
+            while (matchedSpr.IsMatch(matchedToTranslateForFormula))
             {
-                foreach (Match match in matchedSpr.Matches(matchedToTranslateForFormular))
+                foreach (Match match in matchedSpr.Matches(matchedToTranslateForFormula))
                 {
                     var group = match.Groups["translate"];
-                    var wordIdWithSprefix = group.Value;
-                    var wordId = wordIdWithSprefix.Replace("<spr:", string.Empty).Replace(">", string.Empty);
+                    var wordIdWithPrefix = group.Value;
+                    var wordId = wordIdWithPrefix.Replace("<spr:", string.Empty).Replace(">", string.Empty);
                     var translation = GetTranslationFromWordId(wordId, translations, viewModel).Replace("\"", string.Empty);
-                    matchedToTranslateForFormular = matchedToTranslateForFormular.Replace(group.Value, translation);
+                    matchedToTranslateForFormula = matchedToTranslateForFormula.Replace(group.Value, translation);
                 }
                 wordMatched = true;
             }
 
-            if (Regex.Match(matchedToTranslateForFormular, TodayRegex).Success)
+            if (Regex.Match(matchedToTranslateForFormula, TodayRegex).Success)
             {
-                matchedToTranslateForFormular = matchedToTranslateForFormular.Replace("<today>", DateTime.Today.ToShortDateString());
+                matchedToTranslateForFormula = matchedToTranslateForFormula.Replace("<today>", DateTime.Today.ToShortDateString());
                 wordMatched = true;
             }
 
-            if (Regex.Match(matchedToTranslateForFormular, NowRegex).Success)
+            if (Regex.Match(matchedToTranslateForFormula, NowRegex).Success)
             {
-                matchedToTranslateForFormular = matchedToTranslateForFormular.Replace("<now>", DateTime.Now.ToShortTimeString());
+                matchedToTranslateForFormula = matchedToTranslateForFormula.Replace("<now>", DateTime.Now.ToShortTimeString());
                 wordMatched = true;
             }
 
-            return wordMatched ? matchedToTranslateForFormular : string.Empty;
+            return wordMatched ? matchedToTranslateForFormula : string.Empty;
         }
 
         private static string ReplaceSpecialKeywords(string formulaName, string textToReplace, List<TranslationEntry> translations, CrystalViewModel viewModel)
