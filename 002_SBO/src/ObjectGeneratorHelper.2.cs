@@ -318,17 +318,17 @@ namespace SBO
         /// The where condition is appended as-is after "FROM table ", so it must begin with its own
         /// WHERE keyword.
         /// </summary>
-        public static StringBuilder BuildHeaderSql(bool isHanaConnection, string whereCondition, IEnumerable<PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentiferInformation, List<SubObjectMap> subObjectMap)
+        public static StringBuilder BuildHeaderSql(bool isHanaConnection, string whereCondition, IEnumerable<PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentifierInformation, List<SubObjectMap> subObjectMap)
         {
             var headerSql = new StringBuilder();
 
             if (isHanaConnection)
             {
-                BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, headerSql);
+                BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, headerSql);
             }
             else
             {
-                BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, headerSql);
+                BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, headerSql);
             }
 
             if (!string.IsNullOrEmpty(whereCondition))
@@ -343,12 +343,12 @@ namespace SBO
         /// The columns of the header and of its sub-objects are all qualified with the header table
         /// name, in square brackets.
         /// </summary>
-        internal static void BuildHeaderMssqlSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentiferInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
+        internal static void BuildHeaderMssqlSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentifierInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
         {
             sql.AppendFormat("SELECT ");
             foreach (var x in fieldPropertyMap)
             {
-                sql.AppendFormat("[{0}].", b1ClassIdentiferInformation.Uid);
+                sql.AppendFormat("[{0}].", b1ClassIdentifierInformation.Uid);
                 sql.AppendFormat("[{0}], ", x.PropertyIdentifier.Uid);
             }
             foreach (var subObject in subObjectMap)
@@ -367,16 +367,16 @@ namespace SBO
                 // The sub-object's class must carry a Table identifier equal to the header table,
                 // because its columns are selected from that same table without a join.
                 var resultInfo = GetInformationFromClassAttribute(obj.GetType(), B1ClassIdentifierType.Table);
-                if (b1ClassIdentiferInformation.Uid != resultInfo.Uid)
+                if (b1ClassIdentifierInformation.Uid != resultInfo.Uid)
                 {
-                    throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects", subObject.PropertyInfo, resultInfo.Uid, b1ClassIdentiferInformation.Uid));
+                    throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects", subObject.PropertyInfo, resultInfo.Uid, b1ClassIdentifierInformation.Uid));
                 }
                 // Sub-object fields marked DoNotIncludeInSelect are left out here because
                 // selection fields are requested with includeFieldsNotMarkedForSelection set to
                 // false.
                 foreach (var x in GetB1PropertyIdentiferMap(obj.GetType(), B1PropertyIdentifierType.Field, false))
                 {
-                    sql.AppendFormat("[{0}].", b1ClassIdentiferInformation.Uid);
+                    sql.AppendFormat("[{0}].", b1ClassIdentifierInformation.Uid);
                     sql.AppendFormat("[{0}], ", x.PropertyIdentifier.Uid);
                 }
             }
@@ -384,19 +384,19 @@ namespace SBO
             // a space. With no fields and no sub-objects this removes the last character of
             // "SELECT " instead, giving an invalid statement.
             sql.Remove(sql.Length - 2, 1);
-            sql.AppendFormat(" FROM [{0}] ", b1ClassIdentiferInformation.Uid);
+            sql.AppendFormat(" FROM [{0}] ", b1ClassIdentifierInformation.Uid);
         }
 
         /// <summary>
         /// Same layout as the SQL Server builder, but with double-quoted identifiers as HANA
         /// requires.
         /// </summary>
-        internal static void BuildHanaHeaderSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentiferInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
+        internal static void BuildHanaHeaderSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentifierInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
         {
             sql.AppendFormat("SELECT ");
             foreach (var x in fieldPropertyMap)
             {
-                sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                 sql.AppendFormat("\"{0}\", ", x.PropertyIdentifier.Uid);
             }
             foreach (var subObject in subObjectMap)
@@ -411,20 +411,20 @@ namespace SBO
                     throw new Exception(string.Format("Could create instance of subObject {0} as it is missing a parameterless constructor", subObject.PropertyInfo), e);
                 }
                 var resultInfo = GetInformationFromClassAttribute(obj.GetType(), B1ClassIdentifierType.Table);
-                if (b1ClassIdentiferInformation.Uid != resultInfo.Uid)
+                if (b1ClassIdentifierInformation.Uid != resultInfo.Uid)
                 {
-                    throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects", subObject.PropertyInfo, resultInfo.Uid, b1ClassIdentiferInformation.Uid));
+                    throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects", subObject.PropertyInfo, resultInfo.Uid, b1ClassIdentifierInformation.Uid));
                 }
                 foreach (var x in GetB1PropertyIdentiferMap(obj.GetType(), B1PropertyIdentifierType.Field, false))
                 {
-                    sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                    sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                     sql.AppendFormat("\"{0}\", ", x.PropertyIdentifier.Uid);
                 }
             }
             // Drops the comma of the trailing ", " and keeps the space. If nothing was appended
             // after "SELECT ", this cuts into the keyword itself.
             sql.Remove(sql.Length - 2, 1);
-            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
+            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentifierInformation.Uid);
         }
 
         /// <summary>

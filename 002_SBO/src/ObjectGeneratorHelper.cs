@@ -231,19 +231,19 @@ namespace SBO
         /// <param name="isHanaConnection"></param>
         /// <param name="whereCondition">The where condition.</param>
         /// <param name="fieldPropertyMap">The field property map.</param>
-        /// <param name="b1ClassIdentiferInformation">The b1 class identifer information.</param>
+        /// <param name="b1ClassIdentifierInformation">The b1 class identifer information.</param>
         /// <param name="subObjectMap"></param>
-        public static StringBuilder BuildHeaderSql(bool isHanaConnection, string whereCondition, IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentiferInformation, List<SubObjectMap> subObjectMap)
+        public static StringBuilder BuildHeaderSql(bool isHanaConnection, string whereCondition, IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentifierInformation, List<SubObjectMap> subObjectMap)
         {
 
             var sql = new StringBuilder();
             // isHanaConnection only chooses the identifier quoting. Both builders emit the same
             // column order and end with a FROM clause followed by a space.
             if (isHanaConnection)
-                BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, sql);
+                BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, sql);
             else
             {
-                BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, sql);
+                BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, sql);
             }
 
             // whereCondition is appended as given, directly after the FROM clause, so it must
@@ -261,12 +261,12 @@ namespace SBO
         /// and no sub-objects: "SELECT [T].[A], [T].[B], " becomes "SELECT [T].[A], [T].[B]  FROM
         /// [T] ".
         /// </summary>
-        internal static void BuildHeaderMssqlSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentiferInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
+        internal static void BuildHeaderMssqlSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentifierInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
         {
             sql.AppendFormat("SELECT ");
             foreach (var propertyMap in fieldPropertyMap)
             {
-                sql.AppendFormat("[{0}].", b1ClassIdentiferInformation.Uid);
+                sql.AppendFormat("[{0}].", b1ClassIdentifierInformation.Uid);
                 sql.AppendFormat("[{0}], ", propertyMap.PropertyIdentifier.Uid);
             }
             foreach (var propertyMap in subObjectMap)
@@ -289,35 +289,35 @@ namespace SBO
                 subInfo = GetInformationFromClassAttribute(subObject.GetType(), B1ClassIdentifierType.Table);
                 // A sub-object's fields are selected as columns of the header table itself, so its
                 // class must name the same table uid or the build throws.
-                if (b1ClassIdentiferInformation.Uid != subInfo.Uid)
+                if (b1ClassIdentifierInformation.Uid != subInfo.Uid)
                 {
                     throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects",
-                        propertyMap.PropertyInfo, subInfo.Uid, b1ClassIdentiferInformation.Uid));
+                        propertyMap.PropertyInfo, subInfo.Uid, b1ClassIdentifierInformation.Uid));
                 }
                 // Passing false drops the sub-object's DoNotIncludeInSelect fields, and those
                 // fields must still pass the nullable-type check in GetB1PropertyIdentiferMap.
                 foreach (var subPropertyMap in GetB1PropertyIdentiferMap(subObject.GetType(), B1PropertyIdentifierType.Field, false))
                 {
-                    sql.AppendFormat("[{0}].", b1ClassIdentiferInformation.Uid);
+                    sql.AppendFormat("[{0}].", b1ClassIdentifierInformation.Uid);
                     sql.AppendFormat("[{0}], ", subPropertyMap.PropertyIdentifier.Uid);
                 }
             }
             // Length - 2 points at the comma of the trailing ", ", so only the comma is removed
             // and one space stays before FROM.
             sql.Remove(sql.Length - 2, 1);
-            sql.AppendFormat(" FROM [{0}] ", b1ClassIdentiferInformation.Uid);
+            sql.AppendFormat(" FROM [{0}] ", b1ClassIdentifierInformation.Uid);
         }
 
         /// <summary>
         /// Follows the same steps as BuildHeaderMssqlSql but quotes identifiers in double quotes;
         /// for table T and field A it yields SELECT "T"."A"  FROM "T" with a trailing space.
         /// </summary>
-        internal static void BuildHanaHeaderSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentiferInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
+        internal static void BuildHanaHeaderSql(IEnumerable<PropertyMap> fieldPropertyMap, B1ClassIdentiferInformation b1ClassIdentifierInformation, List<SubObjectMap> subObjectMap, StringBuilder sql)
         {
             sql.AppendFormat("SELECT ");
             foreach (var propertyMap in fieldPropertyMap)
             {
-                sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                 sql.AppendFormat("\"{0}\", ", propertyMap.PropertyIdentifier.Uid);
             }
             foreach (var propertyMap in subObjectMap)
@@ -334,20 +334,20 @@ namespace SBO
                 }
 
                 subInfo = GetInformationFromClassAttribute(subObject.GetType(), B1ClassIdentifierType.Table);
-                if (b1ClassIdentiferInformation.Uid != subInfo.Uid)
+                if (b1ClassIdentifierInformation.Uid != subInfo.Uid)
                 {
                     throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects",
-                        propertyMap.PropertyInfo, subInfo.Uid, b1ClassIdentiferInformation.Uid));
+                        propertyMap.PropertyInfo, subInfo.Uid, b1ClassIdentifierInformation.Uid));
                 }
                 foreach (var subPropertyMap in GetB1PropertyIdentiferMap(subObject.GetType(), B1PropertyIdentifierType.Field, false))
                 {
-                    sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                    sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                     sql.AppendFormat("\"{0}\", ", subPropertyMap.PropertyIdentifier.Uid);
                 }
             }
             // Removes only the final comma, exactly as the SQL Server builder does.
             sql.Remove(sql.Length - 2, 1);
-            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
+            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentifierInformation.Uid);
 
         }
         /// <summary>

@@ -236,43 +236,42 @@ namespace SBO.DataAccess
                     case B1ValueType.String:
                         // A null string is stored as an empty string, so the column is written as
                         // N'' rather than left out.
-                        var val = (string)keyMap.PropertyInfo.GetValue(@object, null) ?? string.Empty;
+                        var stringValue = (string)keyMap.PropertyInfo.GetValue(@object, null) ?? string.Empty;
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val, mapValueType));
+                            new SqlValue(stringValue, mapValueType));
                         break;
                     case B1ValueType.Integer:
                         // Each unboxing cast requires the property to hold exactly the mapped
                         // type; any other boxed type throws InvalidCastException.
-                        var val1 = (int)keyMap.PropertyInfo.GetValue(@object, null);
+                        var integerValue = (int)keyMap.PropertyInfo.GetValue(@object, null);
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val1, mapValueType));
+                            new SqlValue(integerValue, mapValueType));
                         break;
                     case B1ValueType.Enum:
-                        var t = (int)keyMap.PropertyInfo.GetValue(@object, null);
-                        var val2 = t.ToString();
+                        var enumValue = ((int)keyMap.PropertyInfo.GetValue(@object, null)).ToString();
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val2, mapValueType));
+                            new SqlValue(enumValue, mapValueType));
                         break;
                     case B1ValueType.Double:
-                        var val3 = (double)keyMap.PropertyInfo.GetValue(@object, null);
+                        var doubleValue = (double)keyMap.PropertyInfo.GetValue(@object, null);
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val3, mapValueType));
+                            new SqlValue(doubleValue, mapValueType));
                         break;
                     case B1ValueType.Decimal:
-                        var val4 = (decimal)keyMap.PropertyInfo.GetValue(@object, null);
+                        var decimalValue = (decimal)keyMap.PropertyInfo.GetValue(@object, null);
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val4, mapValueType));
+                            new SqlValue(decimalValue, mapValueType));
                         break;
                     case B1ValueType.DateTime:
-                        var val5 = (DateTime)keyMap.PropertyInfo.GetValue(@object, null);
+                        var dateTimeValue = (DateTime)keyMap.PropertyInfo.GetValue(@object, null);
                         // DateTime.MinValue counts as no date: it is stored as null and later
                         // rendered as SQL null, but the column stays in the insert.
-                        if (val5 == DateTime.MinValue)
+                        if (dateTimeValue == DateTime.MinValue)
                         {
                             partsOfInsertStatement.Add(
                                 keyMap.PropertyIdentifier.Uid,
@@ -282,84 +281,84 @@ namespace SBO.DataAccess
                         {
                             partsOfInsertStatement.Add(
                                 keyMap.PropertyIdentifier.Uid,
-                                new SqlValue(val5, mapValueType));
+                                new SqlValue(dateTimeValue, mapValueType));
                         }
                         
                         break;
                     case B1ValueType.B1Time:
-                        var val6 = (B1Time)keyMap.PropertyInfo.GetValue(@object, null);
+                        var timeValue = (B1Time)keyMap.PropertyInfo.GetValue(@object, null);
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val6, mapValueType));
+                            new SqlValue(timeValue, mapValueType));
                         break;
                     case B1ValueType.Boolean:
-                        var val7 = (bool)keyMap.PropertyInfo.GetValue(@object, null);
+                        var booleanValue = (bool)keyMap.PropertyInfo.GetValue(@object, null);
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val7, mapValueType));
+                            new SqlValue(booleanValue, mapValueType));
                         break;
                     case B1ValueType.Object:
                         // Stored as the raw object; SqlValue later requires it to be a string.
-                        var val8 = keyMap.PropertyInfo.GetValue(@object, null);
+                        var objectValue = keyMap.PropertyInfo.GetValue(@object, null);
                         partsOfInsertStatement.Add(
                             keyMap.PropertyIdentifier.Uid,
-                            new SqlValue(val8, mapValueType));
+                            new SqlValue(objectValue, mapValueType));
                         break;
                     case B1ValueType.NullableBoolean:
-                        var val9 = (bool?)keyMap.PropertyInfo.GetValue(@object, null);
+                        var nullableBoolean = (bool?)keyMap.PropertyInfo.GetValue(@object, null);
 
                         // A null nullable value is left out of the dictionary entirely, so its
                         // column is not written at all. This differs from the MinValue date and
                         // null string cases above.
-                        if (val9.HasValue)
+                        if (nullableBoolean.HasValue)
                         {
                             partsOfInsertStatement.Add(
                                 keyMap.PropertyIdentifier.Uid,
-                                new SqlValue(val9.Value, mapValueType));
+                                new SqlValue(nullableBoolean.Value, mapValueType));
                         }
 
                         break;
                     case B1ValueType.NullableDateTime:
-                        var val10 = (DateTime?)keyMap.PropertyInfo.GetValue(@object, null);
+                        var nullableDateTime = (DateTime?)keyMap.PropertyInfo.GetValue(@object, null);
 
-                        if (val10.HasValue)
+                        if (nullableDateTime.HasValue)
                         {
                             partsOfInsertStatement.Add(
                                 keyMap.PropertyIdentifier.Uid,
-                                new SqlValue(val10.Value, mapValueType));
+                                new SqlValue(nullableDateTime.Value, mapValueType));
                         }
 
                         break;
                     case B1ValueType.NullableDecimal:
-                        var val11 = (decimal?)keyMap.PropertyInfo.GetValue(@object, null);
+                        var nullableDecimal = (decimal?)keyMap.PropertyInfo.GetValue(@object, null);
 
-                        if (val11.HasValue)
+                        if (nullableDecimal.HasValue)
                         {
                             partsOfInsertStatement.Add(
                                 keyMap.PropertyIdentifier.Uid,
-                                new SqlValue(val11.Value, mapValueType));
+                                new SqlValue(nullableDecimal.Value, mapValueType));
                         }
 
                         break;
                     case B1ValueType.NullableDouble:
-                        var val12 = (double?)keyMap.PropertyInfo.GetValue(@object, null);
+                        var nullableDouble = (double?)keyMap.PropertyInfo.GetValue(@object, null);
 
-                        if (val12.HasValue)
+                        if (nullableDouble.HasValue)
                         {
                             partsOfInsertStatement.Add(
                                 keyMap.PropertyIdentifier.Uid,
-                                new SqlValue(val12.Value, mapValueType));
+                                new SqlValue(nullableDouble.Value, mapValueType));
                         }
 
                         break;
                     case B1ValueType.NullableInteger:
-                        var val13 = (int?)keyMap.PropertyInfo.GetValue(@object, null);
+                        var nullableInteger = (int?)keyMap.PropertyInfo.GetValue(@object, null);
 
-                        if (val13.HasValue)
+                        if (nullableInteger.HasValue)
                         {
                             partsOfInsertStatement.Add(
                                 keyMap.PropertyIdentifier.Uid,
-                                new SqlValue(val13.Value, mapValueType));
+                                new SqlValue(nullableInteger.Value, mapValueType));
                         }
 
                         break;

@@ -924,8 +924,8 @@ namespace SBO.DataAccess.AdoNet
                         // First throws InvalidOperationException when no header field has that
                         // Uid.
                         var headerField = fieldPropertyMap.First(x => x.PropertyIdentifier.Uid == subObjectMap.OnlyIncludeIfHeaderFieldName);
-                        var value1 = headerField.PropertyInfo.GetValue(value, null).ToString();
-                        if (value1 != subObjectMap.OnlyIncludeIfHeaderFieldHasValue)
+                        var headerFieldValue = headerField.PropertyInfo.GetValue(value, null).ToString();
+                        if (headerFieldValue != subObjectMap.OnlyIncludeIfHeaderFieldHasValue)
                         {
                             continue;
                         }
@@ -1042,31 +1042,31 @@ namespace SBO.DataAccess.AdoNet
                         case B1ValueType.Object:
                             // A new row wrapper is made for each property and reads the reader's
                             // current row by column name.
-                            var v1 = new AdoNetDataLayerReaderRow(reader).GetValueAsString(pMap.PropertyIdentifier.Uid);
-                            pMap.PropertyInfo.SetValue(@object, v1, null);
+                            var stringValue = new AdoNetDataLayerReaderRow(reader).GetValueAsString(pMap.PropertyIdentifier.Uid);
+                            pMap.PropertyInfo.SetValue(@object, stringValue, null);
                             if (headerPropertyUid != null && headerPropertyUid.ToUpperInvariant() == pMap.PropertyIdentifier.Uid.ToUpperInvariant())
                             {
-                                toReturn = v1;
+                                toReturn = stringValue;
                             }
                             break;
                         case B1ValueType.Integer:
                         case B1ValueType.Enum:
                         case B1ValueType.NullableInteger:
-                            var v2 = new AdoNetDataLayerReaderRow(reader).GetValueAsInteger(pMap.PropertyIdentifier.Uid);
-                            pMap.PropertyInfo.SetValue(@object, v2, null);
+                            var integerValue = new AdoNetDataLayerReaderRow(reader).GetValueAsInteger(pMap.PropertyIdentifier.Uid);
+                            pMap.PropertyInfo.SetValue(@object, integerValue, null);
                             if (headerPropertyUid != null && headerPropertyUid.ToUpperInvariant() == pMap.PropertyIdentifier.Uid.ToUpperInvariant())
                             {
                                 // Integer keys become invariant text, so 42 gives '42'. Line rows
                                 // must produce the same text from their match column to find this
                                 // header.
-                                toReturn = v2.ToString(CultureInfo.InvariantCulture);
+                                toReturn = integerValue.ToString(CultureInfo.InvariantCulture);
                             }
                             break;
                         case B1ValueType.B1Time:
                             // Short values are left-padded with zeros to four characters before
                             // the B1Time is built, so '930' becomes '0930'.
-                            var v5 = new AdoNetDataLayerReaderRow(reader).GetValueAsString(pMap.PropertyIdentifier.Uid).PadLeft(4, '0');
-                            pMap.PropertyInfo.SetValue(@object, new B1Time(v5), null);
+                            var timeText = new AdoNetDataLayerReaderRow(reader).GetValueAsString(pMap.PropertyIdentifier.Uid).PadLeft(4, '0');
+                            pMap.PropertyInfo.SetValue(@object, new B1Time(timeText), null);
                             if (headerPropertyUid != null && headerPropertyUid.ToUpperInvariant() == pMap.PropertyIdentifier.Uid.ToUpperInvariant())
                             {
                                 throw new Exception("HeaderProperty was of an unsupported property type (Only string, int and enum are supported)");
@@ -1074,8 +1074,8 @@ namespace SBO.DataAccess.AdoNet
                             break;
                         case B1ValueType.Double:
                         case B1ValueType.NullableDouble:
-                            var v6 = new AdoNetDataLayerReaderRow(reader).GetValueAsDouble(pMap.PropertyIdentifier.Uid);
-                            pMap.PropertyInfo.SetValue(@object, v6, null);
+                            var doubleValue = new AdoNetDataLayerReaderRow(reader).GetValueAsDouble(pMap.PropertyIdentifier.Uid);
+                            pMap.PropertyInfo.SetValue(@object, doubleValue, null);
                             if (headerPropertyUid != null && headerPropertyUid.ToUpperInvariant() == pMap.PropertyIdentifier.Uid.ToUpperInvariant())
                             {
                                 throw new Exception("HeaderProperty was of an unsupported property type (Only string, int and enum are supported)");
@@ -1083,8 +1083,8 @@ namespace SBO.DataAccess.AdoNet
                             break;
                         case B1ValueType.Decimal:
                         case B1ValueType.NullableDecimal:
-                            var v7 = new AdoNetDataLayerReaderRow(reader).GetValueAsDecimal(pMap.PropertyIdentifier.Uid);
-                            pMap.PropertyInfo.SetValue(@object, v7, null);
+                            var decimalValue = new AdoNetDataLayerReaderRow(reader).GetValueAsDecimal(pMap.PropertyIdentifier.Uid);
+                            pMap.PropertyInfo.SetValue(@object, decimalValue, null);
                             if (headerPropertyUid != null && headerPropertyUid.ToUpperInvariant() == pMap.PropertyIdentifier.Uid.ToUpperInvariant())
                             {
                                 throw new Exception("HeaderProperty was of an unsupported property type (Only string, int and enum are supported)");
@@ -1092,8 +1092,8 @@ namespace SBO.DataAccess.AdoNet
                             break;
                         case B1ValueType.DateTime:
                         case B1ValueType.NullableDateTime:
-                            var v8 = new AdoNetDataLayerReaderRow(reader).GetValueAsDateTime(pMap.PropertyIdentifier.Uid);
-                            pMap.PropertyInfo.SetValue(@object, v8, null);
+                            var dateTimeValue = new AdoNetDataLayerReaderRow(reader).GetValueAsDateTime(pMap.PropertyIdentifier.Uid);
+                            pMap.PropertyInfo.SetValue(@object, dateTimeValue, null);
                             if (headerPropertyUid != null && headerPropertyUid.ToUpperInvariant() == pMap.PropertyIdentifier.Uid.ToUpperInvariant())
                             {
                                 throw new Exception("HeaderProperty was of an unsupported property type (Only string, int and enum are supported)");
@@ -1101,8 +1101,8 @@ namespace SBO.DataAccess.AdoNet
                             break;
                         case B1ValueType.Boolean:
                         case B1ValueType.NullableBoolean:
-                            var v9 = new AdoNetDataLayerReaderRow(reader).GetValueAsBoolean(pMap.PropertyIdentifier.Uid);
-                            pMap.PropertyInfo.SetValue(@object, v9, null);
+                            var booleanValue = new AdoNetDataLayerReaderRow(reader).GetValueAsBoolean(pMap.PropertyIdentifier.Uid);
+                            pMap.PropertyInfo.SetValue(@object, booleanValue, null);
                             if (headerPropertyUid != null && headerPropertyUid.ToUpperInvariant() == pMap.PropertyIdentifier.Uid.ToUpperInvariant())
                             {
                                 throw new Exception("HeaderProperty was of an unsupported property type (Only string, int and enum are supported)");
@@ -1117,16 +1117,16 @@ namespace SBO.DataAccess.AdoNet
                     // Every failure, including the unsupported-key exceptions above, is rethrown
                     // with the column Uid, the table Uid of the object's class and the value type.
                     // '???' is used when the table Uid cannot be read.
-                    var uid1 = "???";
+                    var tableNameInError = "???";
                     try
                     {
-                        uid1 = ObjectGeneratorHelper.GetInformationFromClassAttribute(@object.GetType(), B1ClassIdentifierType.Table).Uid;
+                        tableNameInError = ObjectGeneratorHelper.GetInformationFromClassAttribute(@object.GetType(), B1ClassIdentifierType.Table).Uid;
                     }
                     catch
                     {
                         //Ignored
                     }
-                    throw new Exception($"Error getting value from database field '{pMap.PropertyIdentifier.Uid}' in table '{uid1}' of valuetype '{mapValueType}' (Please check for odd values in this column): {ex.Message}", ex);
+                    throw new Exception($"Error getting value from database field '{pMap.PropertyIdentifier.Uid}' in table '{tableNameInError}' of valuetype '{mapValueType}' (Please check for odd values in this column): {ex.Message}", ex);
                 }
             }
 

@@ -711,7 +711,7 @@ namespace SBO.DataAccess.Hana
             {
                 throw new Exception("T does not have the correct interface implementation");
             }
-            var b1ClassIdentiferInformation = ObjectGeneratorHelper.GetInformationFromClassAttribute(b1Object.GetType(),B1ClassIdentifierType.Table);
+            var b1ClassIdentifierInformation = ObjectGeneratorHelper.GetInformationFromClassAttribute(b1Object.GetType(),B1ClassIdentifierType.Table);
             var headerFieldPropertyMap = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(b1Object.GetType(),B1PropertyIdentifierType.Field,false);
             var subTablePropertyMap = ObjectGeneratorHelper.GetB1PropertySubTableMap(b1Object.GetType());
             var subObjectMaps = ObjectGeneratorHelper.GetB1PropertySubObjectMap(b1Object.GetType());
@@ -719,7 +719,7 @@ namespace SBO.DataAccess.Hana
             // is an empty list.
             if (headerFieldPropertyMap.Count > 0 || subObjectMaps.Count > 0)
             {
-                var sql = BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, b1ClassIdentiferInformation,subObjectMaps);
+                var sql = BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, b1ClassIdentifierInformation,subObjectMaps);
                 MapHeaderIntoRecords(typeof(T), sql.ToString(), headerFieldPropertyMap, subTablePropertyMap, results, subObjectMaps);
             }
             if (subTablePropertyMap.Count > 0 && results.Count > 0)
@@ -741,13 +741,13 @@ namespace SBO.DataAccess.Hana
             {
                 throw new Exception("T does not have the correct interface implementation");
             }
-            var b1ClassIdentiferInformation = ObjectGeneratorHelper.GetInformationFromClassAttribute(b1Object.GetType(), B1ClassIdentifierType.Table);
+            var b1ClassIdentifierInformation = ObjectGeneratorHelper.GetInformationFromClassAttribute(b1Object.GetType(), B1ClassIdentifierType.Table);
             var headerFieldPropertyMap = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(b1Object.GetType(), B1PropertyIdentifierType.Field, false);
             var subTablePropertyMap = ObjectGeneratorHelper.GetB1PropertySubTableMap(b1Object.GetType());
             var subObjectMaps = ObjectGeneratorHelper.GetB1PropertySubObjectMap(b1Object.GetType());
             if (headerFieldPropertyMap.Count > 0 || subObjectMaps.Count > 0)
             {
-                var command = new DataLayerCommand(BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, b1ClassIdentiferInformation,subObjectMaps).ToString());
+                var command = new DataLayerCommand(BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, b1ClassIdentifierInformation,subObjectMaps).ToString());
                 foreach (var parameter in parameters)
                 {
                     switch (parameter.ParameterType)
@@ -1161,13 +1161,13 @@ namespace SBO.DataAccess.Hana
         /// Every column is qualified with the header table name. Sub-objects must map to the same
         /// table, because their columns are read from the same row.
         /// </summary>
-        internal StringBuilder BuildHeaderHanaSql(string whereCondition, IEnumerable<ObjectGeneratorHelper.PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentiferInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMaps)
+        internal StringBuilder BuildHeaderHanaSql(string whereCondition, IEnumerable<ObjectGeneratorHelper.PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentifierInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMaps)
         {
             var sql = new StringBuilder();
             sql.AppendFormat("SELECT ");
             foreach (var mapping in fieldPropertyMap)
             {
-                sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                 sql.AppendFormat("\"{0}\", ", mapping.PropertyIdentifier.Uid);
             }
             foreach (var subObjectMap in subObjectMaps)
@@ -1182,20 +1182,20 @@ namespace SBO.DataAccess.Hana
                     throw new Exception(string.Format("Could create instance of subObject {0} as it is missing a parameterless constructor", subObjectMap.PropertyInfo), exception);
                 }
                 var subB1ClassIdentifierInformaion = ObjectGeneratorHelper.GetInformationFromClassAttribute(subObject.GetType(), B1ClassIdentifierType.Table);
-                if (b1ClassIdentiferInformation.Uid != subB1ClassIdentifierInformaion.Uid)
+                if (b1ClassIdentifierInformation.Uid != subB1ClassIdentifierInformaion.Uid)
                 {
-                    throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects",subObjectMap.PropertyInfo,subB1ClassIdentifierInformaion.Uid, b1ClassIdentiferInformation.Uid));
+                    throw new Exception(string.Format("Found subObject: {0} but it's table identified '{1}' is not the same as the header table identifier '{2}'. This is a requirment of sub-objects",subObjectMap.PropertyInfo,subB1ClassIdentifierInformaion.Uid, b1ClassIdentifierInformation.Uid));
                 }
                 var subPropertyMapping = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(subObject.GetType(), B1PropertyIdentifierType.Field, false);
                 foreach (var mapping in subPropertyMapping)
                 {
-                    sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                    sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                     sql.AppendFormat("\"{0}\", ", mapping.PropertyIdentifier.Uid);
                 }
             }
             // without this the sql syntax would be broken..
             sql.Remove(sql.Length - 2, 1);
-            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
+            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentifierInformation.Uid);
             if (!string.IsNullOrEmpty(whereCondition))
             {
                 // whereCondition is appended verbatim after FROM, so it must start with its own

@@ -291,8 +291,8 @@ namespace SBO.DataAccess.Hana
         {
             // Double quotes inside the name are doubled so the name stays one quoted identifier.
             // For example, a"b becomes "a""b".
-            var query1 = $"SELECT TOP 1 1 FROM \"{table?.Replace("\"", "\"\"")}\"";
-            return GetValueAsInteger(query1) == 1;
+            var query = $"SELECT TOP 1 1 FROM \"{table?.Replace("\"", "\"\"")}\"";
+            return GetValueAsInteger(query) == 1;
         }
 
         public IDataLayerUserTable UserTable { get; }
@@ -1062,7 +1062,7 @@ namespace SBO.DataAccess.Hana
             var obj = new T();
             if (obj == null) throw new Exception("T does not have the correct interface implementation");
 
-            var headerDataLayerClassIdentifer =
+            var headerDataLayerClassIdentifier =
                 ObjectGeneratorHelper.GetInformationFromClassAttribute(obj.GetType(),
                     B1ClassIdentifierType.Table);
 
@@ -1076,7 +1076,7 @@ namespace SBO.DataAccess.Hana
             // empty list.
             if (headerFieldPropertyMap.Count > 0 || subObjectMaps.Count > 0)
             {
-                string sql = BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, headerDataLayerClassIdentifer, subObjectMaps).ToString();
+                string sql = BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, headerDataLayerClassIdentifier, subObjectMaps).ToString();
                 // Both before and after text are the same because no conversion is applied to the
                 // generated SQL.
                 DataLayerInstance.OnSqlToBeExecuted(new SqlToExecuteEventArgs(SqlToExecuteEventProvider.HanaOdbc, sql, sql));
@@ -1105,7 +1105,7 @@ namespace SBO.DataAccess.Hana
             var obj = new T();
             if (obj == null) throw new Exception("T does not have the correct interface implementation");
 
-            var headerDataLayerClassIdentifer =
+            var headerDataLayerClassIdentifier =
                 ObjectGeneratorHelper.GetInformationFromClassAttribute(obj.GetType(),
                     B1ClassIdentifierType.Table);
 
@@ -1116,9 +1116,9 @@ namespace SBO.DataAccess.Hana
             var subObjectMaps = ObjectGeneratorHelper.GetB1PropertySubObjectMap(obj.GetType());
             if (headerFieldPropertyMap.Count > 0 || subObjectMaps.Count > 0)
             {
-                string sqlHeader = BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, headerDataLayerClassIdentifer, subObjectMaps).ToString();
+                string sqlHeader = BuildHeaderHanaSql(whereCondition, headerFieldPropertyMap, headerDataLayerClassIdentifier, subObjectMaps).ToString();
                 DataLayerInstance.OnSqlToBeExecuted(new SqlToExecuteEventArgs(SqlToExecuteEventProvider.HanaOdbc, sqlHeader, sqlHeader));
-                var dataLayerCommend = new DataLayerCommand(sqlHeader);
+                var dataLayerCommand = new DataLayerCommand(sqlHeader);
                 // Each parameter's value is cast to the type its ParameterType names, so a
                 // mismatch such as a string value tagged Integer throws an InvalidCastException.
                 foreach (var parameter in parameters)
@@ -1126,21 +1126,21 @@ namespace SBO.DataAccess.Hana
                     switch (parameter.ParameterType)
                     {
                         case DataLayerCommandParameterType.String:
-                            dataLayerCommend.AddParameter(parameter.Name, (string)parameter.Value);
+                            dataLayerCommand.AddParameter(parameter.Name, (string)parameter.Value);
                             break;
                         case DataLayerCommandParameterType.Integer:
-                            dataLayerCommend.AddParameter(parameter.Name, (int)parameter.Value);
+                            dataLayerCommand.AddParameter(parameter.Name, (int)parameter.Value);
                             break;
                         case DataLayerCommandParameterType.Double:
-                            dataLayerCommend.AddParameter(parameter.Name, (double)parameter.Value);
+                            dataLayerCommand.AddParameter(parameter.Name, (double)parameter.Value);
                             break;
                         case DataLayerCommandParameterType.Decimal:
-                            dataLayerCommend.AddParameter(parameter.Name, (decimal)parameter.Value);
+                            dataLayerCommand.AddParameter(parameter.Name, (decimal)parameter.Value);
                             break;
                         case DataLayerCommandParameterType.DateTime:
                             // Dates are always added as date only, whatever the incoming
                             // parameter's options were.
-                            dataLayerCommend.AddParameter(parameter.Name, (DateTime)parameter.Value, DateTimeParameterOptions.DateOnly);
+                            dataLayerCommand.AddParameter(parameter.Name, (DateTime)parameter.Value, DateTimeParameterOptions.DateOnly);
                             break;
                         default:
                             throw new ArgumentOutOfRangeException("parameterType");
@@ -1148,7 +1148,7 @@ namespace SBO.DataAccess.Hana
                 }
                 // Parameters apply only to the header query. The line queries that follow use only
                 // the collected header keys.
-                MapHeaderIntoRecords(typeof(T), dataLayerCommend.CommandTextAsHanaSql, headerFieldPropertyMap, subTablePropertyMap, results, subObjectMaps);
+                MapHeaderIntoRecords(typeof(T), dataLayerCommand.CommandTextAsHanaSql, headerFieldPropertyMap, subTablePropertyMap, results, subObjectMaps);
             }
             
             //Iterate each subTablePropertyMap and populate the subobject.
@@ -1775,14 +1775,14 @@ namespace SBO.DataAccess.Hana
         /// </summary>
         internal StringBuilder BuildHeaderHanaSql(string whereCondition,
             IEnumerable<ObjectGeneratorHelper.PropertyMap> fieldPropertyMap,
-            ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentiferInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMaps)
+            ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentifierInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMaps)
         {
             var sql = new StringBuilder();
             sql.AppendFormat("SELECT ");
             foreach (var map in fieldPropertyMap)
             {
                 // For table T and field F this adds "T"."F", with a comma and space after it.
-                sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                 sql.AppendFormat("\"{0}\", ", map.PropertyIdentifier.Uid);
             }
             foreach (var subObjectMap in subObjectMaps)
@@ -1797,25 +1797,25 @@ namespace SBO.DataAccess.Hana
                     throw new Exception($"Could create instance of subObject {subObjectMap.PropertyInfo} as it is missing a parameterless constructor", ex);
                 }
                 
-                var subObjectTableIdentfier =
+                var subObjectTableIdentifier =
                     ObjectGeneratorHelper.GetInformationFromClassAttribute(newSubObject.GetType(),
                         B1ClassIdentifierType.Table);
                 // A sub-object must map the header's own table, because its fields are read from
                 // the same header row.
-                if (b1ClassIdentiferInformation.Uid != subObjectTableIdentfier.Uid)
+                if (b1ClassIdentifierInformation.Uid != subObjectTableIdentifier.Uid)
                 {
-                    throw new Exception($"Found subObject: {subObjectMap.PropertyInfo} but it's table identified '{subObjectTableIdentfier.Uid}' is not the same as the header table identifier '{b1ClassIdentiferInformation.Uid}'. This is a requirment of sub-objects");
+                    throw new Exception($"Found subObject: {subObjectMap.PropertyInfo} but it's table identified '{subObjectTableIdentifier.Uid}' is not the same as the header table identifier '{b1ClassIdentifierInformation.Uid}'. This is a requirment of sub-objects");
                 }
                 foreach (var map in ObjectGeneratorHelper.GetB1PropertyIdentiferMap(newSubObject.GetType(), B1PropertyIdentifierType.Field, false))
                 {
-                    sql.AppendFormat("\"{0}\".", b1ClassIdentiferInformation.Uid);
+                    sql.AppendFormat("\"{0}\".", b1ClassIdentifierInformation.Uid);
                     sql.AppendFormat("\"{0}\", ", map.PropertyIdentifier.Uid);
                 }
             }
             // Removes only the trailing comma and keeps the space. For example, "SELECT "T"."A", "
             // becomes "SELECT "T"."A" " before the FROM is added.
             sql.Remove(sql.Length - 2, 1);
-            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
+            sql.AppendFormat(" FROM \"{0}\" ", b1ClassIdentifierInformation.Uid);
             // The condition is appended as is after the FROM clause, so its keyword, such as
             // WHERE, comes from the caller.
             if (!string.IsNullOrEmpty(whereCondition)) sql.Append(whereCondition);
@@ -1849,12 +1849,12 @@ namespace SBO.DataAccess.Hana
                     throw new Exception($"Could create instance of subObject {subObjectMap.PropertyInfo} as it is missing a parameterless constructor", ex);
                 }
                 
-                var subObjectTableIdentfier =
+                var subObjectTableIdentifier =
                     ObjectGeneratorHelper.GetInformationFromClassAttribute(newSubObject.GetType(),
                         B1ClassIdentifierType.Table);
-                if (subTableMap.Uid != subObjectTableIdentfier.Uid)
+                if (subTableMap.Uid != subObjectTableIdentifier.Uid)
                 {
-                    throw new Exception($"Found subObject: {subObjectMap.PropertyInfo} but it's table identified '{subObjectTableIdentfier.Uid}' is not the same as the header table identifier '{subTableMap.Uid}'. This is a requirment of sub-objects");
+                    throw new Exception($"Found subObject: {subObjectMap.PropertyInfo} but it's table identified '{subObjectTableIdentifier.Uid}' is not the same as the header table identifier '{subTableMap.Uid}'. This is a requirment of sub-objects");
                 }
                 foreach (var map in ObjectGeneratorHelper.GetB1PropertyIdentiferMap(newSubObject.GetType(), B1PropertyIdentifierType.Field, false))
                 {

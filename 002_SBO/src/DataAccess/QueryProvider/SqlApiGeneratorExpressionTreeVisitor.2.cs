@@ -19,17 +19,17 @@ namespace SBO.DataAccess.QueryProvider
     {
         private readonly SqlQueryPartsAggregator _queryParts;
         private readonly bool _isHanaConnection;
-        private readonly ParamaterCounter _paramaterCounter;
+        private readonly ParameterCounter _parameterCounter;
         private readonly StringBuilder _expression = new StringBuilder();
         private readonly List<ObjectGeneratorHelper.PropertyMap> _classPropertyMap;
 
-        private SqlApiGeneratorExpressionTreeVisitor(Type objectType, SqlQueryPartsAggregator queryParts, bool isHanaConnection, ParamaterCounter paramaterCounter)
+        private SqlApiGeneratorExpressionTreeVisitor(Type objectType, SqlQueryPartsAggregator queryParts, bool isHanaConnection, ParameterCounter parameterCounter)
         {
             _queryParts = queryParts;
 
             _isHanaConnection = isHanaConnection;
 
-            _paramaterCounter = paramaterCounter;
+            _parameterCounter = parameterCounter;
 
             _classPropertyMap = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(objectType, B1PropertyIdentifierType.Field, includeInheritedPropertyIdentifiers: true);
         }
@@ -257,24 +257,24 @@ namespace SBO.DataAccess.QueryProvider
             {
                 // A name is taken from the shared counter and the counter is bumped after the
                 // parameter is added, giving @P0, @P1 and so on across the whole query.
-                string paramaterName = "@P" + _paramaterCounter.Counter;
+                string parameterName = "@P" + _parameterCounter.Counter;
 
                 if (expression.Type == typeof(int))
-                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, Convert.ToInt32(expression.Value)));
+                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(parameterName, Convert.ToInt32(expression.Value)));
                 else if (expression.Type == typeof(decimal))
-                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, Convert.ToDecimal(expression.Value)));
+                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(parameterName, Convert.ToDecimal(expression.Value)));
                 else if (expression.Type == typeof(double))
-                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, Convert.ToDouble(expression.Value)));
+                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(parameterName, Convert.ToDouble(expression.Value)));
                 else if (expression.Type == typeof(bool))
-                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, (bool) expression.Value ? "Y" : "N"));
+                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(parameterName, (bool) expression.Value ? "Y" : "N"));
                 else if (expression.Type == typeof (DateTime))
-                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, Convert.ToDateTime(expression.Value), DateTimeParameterOptions.DateOnly));
+                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(parameterName, Convert.ToDateTime(expression.Value), DateTimeParameterOptions.DateOnly));
                 else
-                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(paramaterName, Convert.ToString(expression.Value)));
+                    _queryParts.DataLayerParameters.Add(DataLayerCommandParameter.CreateParameter(parameterName, Convert.ToString(expression.Value)));
 
-                _paramaterCounter.Counter++;
+                _parameterCounter.Counter++;
 
-                _expression.AppendFormat(" " + paramaterName);
+                _expression.AppendFormat(" " + parameterName);
             }
 
             return expression;
@@ -413,9 +413,9 @@ namespace SBO.DataAccess.QueryProvider
             return itemAsExpression != null ? itemAsExpression.ToString() : unhandledItem.ToString();
         }
 
-        public static string GetSqlApiExpression(Type objectType, Expression linqExpression, SqlQueryPartsAggregator queryParts, bool isHanaConnection, ParamaterCounter paramaterCounter)
+        public static string GetSqlApiExpression(Type objectType, Expression linqExpression, SqlQueryPartsAggregator queryParts, bool isHanaConnection, ParameterCounter parameterCounter)
         {
-            var visitor = new SqlApiGeneratorExpressionTreeVisitor(objectType, queryParts, isHanaConnection, paramaterCounter);
+            var visitor = new SqlApiGeneratorExpressionTreeVisitor(objectType, queryParts, isHanaConnection, parameterCounter);
 
             visitor.Visit(linqExpression);
 

@@ -42,18 +42,18 @@ namespace SBO.DataAccess.QueryProvider
         /// Shared counter that names parameters. It lives outside the visitor so that numbering
         /// continues across predicates and no two parameters in one command get the same name.
         /// </summary>
-        private readonly ParamaterCounter _paramaterCounter;
+        private readonly ParameterCounter _parameterCounter;
         private readonly List<ObjectGeneratorHelper.PropertyMap> _classPropertyMap;
 
         private SqlApiGeneratorExpressionTreeVisitor(
             Type objectType,
             SqlQueryPartsAggregator queryParts,
             bool isHanaConnection,
-            ParamaterCounter paramaterCounter)
+            ParameterCounter parameterCounter)
         {
             _queryParts = queryParts;
             _isHanaConnection = isHanaConnection;
-            _paramaterCounter = paramaterCounter;
+            _parameterCounter = parameterCounter;
             // Property map restricted to field identifiers. Every member used in the predicate
             // must appear here exactly once, or the Single in HandleFieldDeclaration throws.
             _classPropertyMap = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(objectType, B1PropertyIdentifierType.Field, true);
@@ -336,7 +336,7 @@ namespace SBO.DataAccess.QueryProvider
                 // On the other engine, each constant becomes a parameter named from the shared
                 // counter. For example, counter 2 gives @P2 and leaves the counter at 3 for the
                 // next constant.
-                var paramName = "@P" + _paramaterCounter.Counter;
+                var paramName = "@P" + _parameterCounter.Counter;
                 if (expression.Type == typeof(int))
                 {
                     _queryParts.DataLayerParameters.Add(
@@ -378,7 +378,7 @@ namespace SBO.DataAccess.QueryProvider
                 }
                 // Incremented only after the parameter is added, so the name in the list and the
                 // name written into the text agree.
-                _paramaterCounter.Counter++;
+                _parameterCounter.Counter++;
                 _expression.AppendFormat(" " + paramName);
                 
             }
@@ -534,12 +534,12 @@ namespace SBO.DataAccess.QueryProvider
             Expression linqExpression,
             SqlQueryPartsAggregator queryParts,
             bool isHanaConnection,
-            ParamaterCounter paramaterCounter
+            ParameterCounter parameterCounter
             )
         {
             // A new visitor per predicate keeps each buffer separate, while queryParts and
-            // paramaterCounter are passed through so all predicates feed one parameter list.
-            var visitor = new SqlApiGeneratorExpressionTreeVisitor(objectType, queryParts, isHanaConnection, paramaterCounter);
+            // parameterCounter are passed through so all predicates feed one parameter list.
+            var visitor = new SqlApiGeneratorExpressionTreeVisitor(objectType, queryParts, isHanaConnection, parameterCounter);
             visitor.Visit(linqExpression);
             return visitor.GetSqlApiExpression();
         }

@@ -14,15 +14,15 @@ namespace SBO.DataAccess.QueryProvider
         private readonly SqlQueryPartsAggregator _queryParts = new SqlQueryPartsAggregator();
         private readonly Type _objectType;
         private readonly bool _isHanaConnection;
-        private readonly ParamaterCounter _paramaterCounter;
+        private readonly ParameterCounter _parameterCounter;
 
-        private SqlApiGeneratorQueryModelVisitor(Type objectType, bool isHanaConnection, ParamaterCounter paramaterCounter)
+        private SqlApiGeneratorQueryModelVisitor(Type objectType, bool isHanaConnection, ParameterCounter parameterCounter)
         {
             _objectType = objectType;
 
             _isHanaConnection = isHanaConnection;
 
-            _paramaterCounter = paramaterCounter;
+            _parameterCounter = parameterCounter;
         }
 
         public SqlCommandData GetSqlApiCommand()
@@ -77,16 +77,16 @@ namespace SBO.DataAccess.QueryProvider
 
         private string GetSqlApiExpression(Type objectType, Expression expression)
         {
-            return SqlApiGeneratorExpressionTreeVisitor.GetSqlApiExpression(objectType, expression, _queryParts, _isHanaConnection, _paramaterCounter);
+            return SqlApiGeneratorExpressionTreeVisitor.GetSqlApiExpression(objectType, expression, _queryParts, _isHanaConnection, _parameterCounter);
         }
 
         /// <summary>
         /// The item type of the main from clause drives the field map, so filters must refer to
         /// that type's mapped properties.
         /// </summary>
-        public static SqlCommandData GenerateSqlQuery<T>(QueryModel queryModel, bool isHanaConnection, ParamaterCounter paramaterCounter)
+        public static SqlCommandData GenerateSqlQuery<T>(QueryModel queryModel, bool isHanaConnection, ParameterCounter parameterCounter)
         {
-            var visitor = new SqlApiGeneratorQueryModelVisitor(queryModel.MainFromClause.ItemType, isHanaConnection, paramaterCounter);
+            var visitor = new SqlApiGeneratorQueryModelVisitor(queryModel.MainFromClause.ItemType, isHanaConnection, parameterCounter);
 
             visitor.VisitQueryModel(queryModel);
 

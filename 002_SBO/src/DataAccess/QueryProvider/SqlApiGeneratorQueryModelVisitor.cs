@@ -18,13 +18,13 @@ namespace SBO.DataAccess.QueryProvider
         private readonly SqlQueryPartsAggregator _queryParts = new SqlQueryPartsAggregator();
         private readonly Type _objectType;
         private readonly bool _isHanaConnection;
-        private readonly ParamaterCounter _paramaterCounter;
+        private readonly ParameterCounter _parameterCounter;
 
-        private SqlApiGeneratorQueryModelVisitor(Type objectType, bool isHanaConnection, ParamaterCounter paramaterCounter)
+        private SqlApiGeneratorQueryModelVisitor(Type objectType, bool isHanaConnection, ParameterCounter parameterCounter)
         {
             _objectType = objectType;
             _isHanaConnection = isHanaConnection;
-            _paramaterCounter = paramaterCounter;
+            _parameterCounter = parameterCounter;
         }
 
         public SqlCommandData GetSqlApiCommand()
@@ -80,14 +80,14 @@ namespace SBO.DataAccess.QueryProvider
 
         private string GetSqlApiExpression(Type objectType, Expression expression)
         {
-            return SqlApiGeneratorExpressionTreeVisitor.GetSqlApiExpression(objectType, expression, this._queryParts, _isHanaConnection, _paramaterCounter);
+            return SqlApiGeneratorExpressionTreeVisitor.GetSqlApiExpression(objectType, expression, this._queryParts, _isHanaConnection, _parameterCounter);
         }
 
-        public static SqlCommandData GenerateSqlQuery<T>(QueryModel queryModel, bool isHanaConnection, ParamaterCounter paramaterCounter)
+        public static SqlCommandData GenerateSqlQuery<T>(QueryModel queryModel, bool isHanaConnection, ParameterCounter parameterCounter)
         {
             // The item type of the main from clause decides which property map turns members into
             // columns.
-            var visitor = new SqlApiGeneratorQueryModelVisitor(queryModel.MainFromClause.ItemType, isHanaConnection, paramaterCounter);
+            var visitor = new SqlApiGeneratorQueryModelVisitor(queryModel.MainFromClause.ItemType, isHanaConnection, parameterCounter);
             visitor.VisitQueryModel(queryModel);
             return visitor.GetSqlApiCommand();
         }

@@ -8,14 +8,14 @@ namespace SBO.DataAccess.QueryProvider
     internal class SqlQueryExecutor : IQueryExecutor
     {
         private readonly QueryProviderParams _providerParams;
-        private readonly ParamaterCounter _counter;
+        private readonly ParameterCounter _counter;
 
         public SqlQueryExecutor(QueryProviderParams providerParams)
         {
             // One counter per executor, so every query built from this queryable shares the same
             // parameter numbering.
             _providerParams = providerParams;
-            _counter = new ParamaterCounter();
+            _counter = new ParameterCounter();
         }
 
         public T ExecuteScalar<T>(QueryModel queryModel)

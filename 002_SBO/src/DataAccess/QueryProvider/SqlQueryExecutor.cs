@@ -16,12 +16,12 @@ namespace SBO.DataAccess.QueryProvider
         /// One counter per executor and never reset here, so parameter numbering continues across
         /// all queries run by the same executor.
         /// </summary>
-        private readonly ParamaterCounter _counter;
+        private readonly ParameterCounter _counter;
 
         public SqlQueryExecutor(QueryProviderParams providerParams)
         {
             _providerParams = providerParams;
-            _counter = new ParamaterCounter();
+            _counter = new ParameterCounter();
         }
         
         public T ExecuteScalar<T>(QueryModel queryModel)

@@ -53,13 +53,13 @@ namespace SBO.DataAccess.QueryProvider
         {
             var allQuery = new StringBuilder();
 
-            var b1ClassIdentiferInformation = GetInformationFromClassAttribute();
+            var b1ClassIdentifierInformation = GetInformationFromClassAttribute();
 
             if (_providerParams.DataLayerProvider.IsHanaConnection)
             {
                 var extis = new StringBuilder();
                 extis.AppendFormat("SELECT TOP 1 1 ");
-                extis.AppendFormat("FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
+                extis.AppendFormat("FROM \"{0}\" ", b1ClassIdentifierInformation.Uid);
                 allQuery.Append(extis);
 
                 allQuery.Append(GetWhereCondition());
@@ -71,7 +71,7 @@ namespace SBO.DataAccess.QueryProvider
                 allQuery.Append("EXEC sp_executesql N'");
                 var extis = new StringBuilder();
                 extis.AppendFormat("SELECT TOP 1 1 ");
-                extis.AppendFormat("FROM [{0}] ", b1ClassIdentiferInformation.Uid);
+                extis.AppendFormat("FROM [{0}] ", b1ClassIdentifierInformation.Uid);
 
                 allQuery.Append(extis.ToString().Replace("'", "''"));
 
@@ -86,13 +86,13 @@ namespace SBO.DataAccess.QueryProvider
         {
             var anyQuery = new StringBuilder();
 
-            var b1ClassIdentiferInformation = GetInformationFromClassAttribute();
+            var b1ClassIdentifierInformation = GetInformationFromClassAttribute();
 
             if (_providerParams.DataLayerProvider.IsHanaConnection)
             {
                 var extis = new StringBuilder();
                 extis.AppendFormat("SELECT TOP 1 1 ");
-                extis.AppendFormat("FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
+                extis.AppendFormat("FROM \"{0}\" ", b1ClassIdentifierInformation.Uid);
                 anyQuery.Append(extis);
 
                 anyQuery.Append(GetWhereCondition());
@@ -102,7 +102,7 @@ namespace SBO.DataAccess.QueryProvider
                 anyQuery.Append("EXEC sp_executesql N'");
                 var extis = new StringBuilder();
                 extis.AppendFormat("SELECT TOP 1 1 ");
-                extis.AppendFormat("FROM [{0}] ", b1ClassIdentiferInformation.Uid);
+                extis.AppendFormat("FROM [{0}] ", b1ClassIdentifierInformation.Uid);
 
                 anyQuery.Append(extis.ToString().Replace("'", "''"));
 
@@ -119,13 +119,13 @@ namespace SBO.DataAccess.QueryProvider
         {
             var countQuery = new StringBuilder();
 
-            var b1ClassIdentiferInformation = GetInformationFromClassAttribute();
+            var b1ClassIdentifierInformation = GetInformationFromClassAttribute();
 
             if (_providerParams.DataLayerProvider.IsHanaConnection)
             {
                 var extis = new StringBuilder();
                 extis.AppendFormat("SELECT COUNT(*) ");
-                extis.AppendFormat("FROM \"{0}\" ", b1ClassIdentiferInformation.Uid);
+                extis.AppendFormat("FROM \"{0}\" ", b1ClassIdentifierInformation.Uid);
                 countQuery.Append(extis);
 
                 countQuery.Append(GetWhereCondition());
@@ -137,7 +137,7 @@ namespace SBO.DataAccess.QueryProvider
                 countQuery.Append("EXEC sp_executesql N'");
                 var extis = new StringBuilder();
                 extis.AppendFormat("SELECT COUNT(*) ");
-                extis.AppendFormat("FROM [{0}] ", b1ClassIdentiferInformation.Uid);
+                extis.AppendFormat("FROM [{0}] ", b1ClassIdentifierInformation.Uid);
 
                 countQuery.Append(extis.ToString().Replace("'", "''"));
 
@@ -155,13 +155,13 @@ namespace SBO.DataAccess.QueryProvider
         {
             var objectType = typeof(T);
 
-            var b1ClassIdentiferInformation = GetInformationFromClassAttribute();
+            var b1ClassIdentifierInformation = GetInformationFromClassAttribute();
 
             var fieldPropertyMap = ObjectGeneratorHelper.GetB1PropertyIdentiferMap(objectType, B1PropertyIdentifierType.Field, false);
             var subTablePropertyMap = ObjectGeneratorHelper.GetB1PropertySubTableMap(objectType);
             var subObjectMap = ObjectGeneratorHelper.GetB1PropertySubObjectMap(objectType);
 
-            var sql = GenerateSqlToExecuteForExpectedResultType<T>(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap);
+            var sql = GenerateSqlToExecuteForExpectedResultType<T>(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap);
 
             var recordsByKeyMap = new Dictionary<string, object>();
 
@@ -179,14 +179,14 @@ namespace SBO.DataAccess.QueryProvider
             return recordsByKeyMap.Values.Select(x => (T) x).ToList();
         }
 
-        private StringBuilder GenerateSqlToExecuteForExpectedResultType<T>(List<ObjectGeneratorHelper.PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentiferInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMap)
+        private StringBuilder GenerateSqlToExecuteForExpectedResultType<T>(List<ObjectGeneratorHelper.PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentifierInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMap)
         {
             var sql = new StringBuilder();
 
             if (_providerParams.DataLayerProvider.IsHanaConnection)
             {
                 var headerSql = new StringBuilder();
-                ObjectGeneratorHelper.BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, headerSql);
+                ObjectGeneratorHelper.BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, headerSql);
                 sql.Append(headerSql);
 
                 //Append where query
@@ -198,7 +198,7 @@ namespace SBO.DataAccess.QueryProvider
                 // closes the literal.
                 sql.Append("EXEC sp_executesql N'");
                 var extis = new StringBuilder();
-                ObjectGeneratorHelper.BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, extis);
+                ObjectGeneratorHelper.BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, extis);
 
                 sql.Append(extis.ToString().Replace("'", "''"));
 
@@ -210,7 +210,7 @@ namespace SBO.DataAccess.QueryProvider
 
         private ObjectGeneratorHelper.B1ClassIdentiferInformation GetInformationFromClassAttribute()
         {
-            //If tableName has been overridden the b1ClassIdentiferInformation will be created from the name
+            //If tableName has been overridden the b1ClassIdentifierInformation will be created from the name
             var attributeTableName = string.IsNullOrEmpty(_providerParams.TableName) ? 
                                      ObjectGeneratorHelper.GetInformationFromClassAttribute(_queryModel.MainFromClause.ItemType, B1ClassIdentifierType.Table) :
                                      new ObjectGeneratorHelper.B1ClassIdentiferInformation(_providerParams.TableName);

@@ -328,13 +328,13 @@ namespace SBO.DataAccess.QueryProvider
         /// followed by the WHERE text. For SQL Server it is an sp_executesql call whose first
         /// argument is that SELECT as an N'...' literal.
         /// </summary>
-        private StringBuilder GenerateSqlToExecuteForExpectedResultType<T>(List<ObjectGeneratorHelper.PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentiferInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMap, string injectAfterWhereCondition)
+        private StringBuilder GenerateSqlToExecuteForExpectedResultType<T>(List<ObjectGeneratorHelper.PropertyMap> fieldPropertyMap, ObjectGeneratorHelper.B1ClassIdentiferInformation b1ClassIdentifierInformation, List<ObjectGeneratorHelper.SubObjectMap> subObjectMap, string injectAfterWhereCondition)
         {
             var sqlToExecute = new StringBuilder();
             if (_providerParams.DataLayerProvider.IsHanaConnection)
             {
                 var sbHana = new StringBuilder();
-                ObjectGeneratorHelper.BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, sbHana);
+                ObjectGeneratorHelper.BuildHanaHeaderSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, sbHana);
                 sqlToExecute.Append(sbHana);
                 sqlToExecute.Append(GetWhereCondition(injectAfterWhereCondition));
             }
@@ -347,7 +347,7 @@ namespace SBO.DataAccess.QueryProvider
 
 
                 var sbMssql = new StringBuilder();
-                ObjectGeneratorHelper.BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentiferInformation, subObjectMap, sbMssql);
+                ObjectGeneratorHelper.BuildHeaderMssqlSql(fieldPropertyMap, b1ClassIdentifierInformation, subObjectMap, sbMssql);
                 // The SELECT now sits inside a string literal, so its quotes are doubled, e.g. 'Y'
                 // becomes ''Y''.
                 sqlToExecute.Append(sbMssql.ToString().Replace("'", "''"));

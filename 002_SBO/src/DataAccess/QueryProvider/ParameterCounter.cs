@@ -3,7 +3,7 @@
  */
 namespace SBO.DataAccess.QueryProvider
 {
-    internal class ParamaterCounter
+    internal class ParameterCounter
     {
         public int Counter { get; set; }
     }

@@ -4,7 +4,7 @@ namespace SBO.DataAccess.QueryProvider
     /// Shared, mutable counter so parameter names stay unique across every where clause of one
     /// query.
     /// </summary>
-    internal class ParamaterCounter
+    internal class ParameterCounter
     {
         public int Counter { get; set; }
     }
