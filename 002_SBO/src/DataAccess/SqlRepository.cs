@@ -41,8 +41,7 @@ namespace SBO.DataAccess
         private IQueryable<T> BaseQuery(string tableName = "")
         {
             var providerParams = new QueryProviderParams(_dataLayerProvider, tableName);
-            var client = new SqlQueryable<T>(providerParams);
-            return client;
+            return new SqlQueryable<T>(providerParams);
         }
 
         public T Single(Expression<Func<T, bool>> predicate)

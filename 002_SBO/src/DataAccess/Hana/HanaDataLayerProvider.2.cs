@@ -1251,8 +1251,7 @@ namespace SBO.DataAccess.Hana
 
         public DatabaseVersionInformation GetDatabaseVersionInformation()
         {
-            var versionInformation = new DatabaseVersionInformation(DatabaseVersion.Hana);
-            return versionInformation;
+            return new DatabaseVersionInformation(DatabaseVersion.Hana);
         }
 
         public bool IsHanaConnection
