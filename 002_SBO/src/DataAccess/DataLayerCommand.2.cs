@@ -242,14 +242,11 @@ namespace SBO.DataAccess
                     return hanaCommandText;
                 }
 
-                // Replace parameters in order from the longest name of the single parameter
-                // to prevent accidential parameter substitution in parameter names of similiar naming
-                var orderedParameters = Parameters.OrderByDescending(x => x.Name.Length);
                 var literals = new Dictionary<string, string>();
 
                 // Because matching is plain text, a parameter name can also match inside string
                 // literals or longer identifiers in the SQL.
-                foreach (IDataLayerCommandParameter parameter in orderedParameters)
+                foreach (IDataLayerCommandParameter parameter in Parameters)
                 {
                     string name = parameter.Name;
                     if (!name.StartsWith("@"))
@@ -295,7 +292,8 @@ namespace SBO.DataAccess
                     }
                 }
                 // One pass puts every literal in, so a value that holds another parameter's name
-                // is not replaced again.
+                // is not replaced again. Parameters are replaced in order from the longest name
+                // to prevent accidential parameter substitution in parameter names of similiar naming.
                 return Regex.Replace(hanaCommandText, string.Join("|", literals.Keys.OrderByDescending(x => x.Length).Select(Regex.Escape)), m => literals[m.Value]);
             }
         }

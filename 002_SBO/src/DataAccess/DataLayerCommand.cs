@@ -269,11 +269,8 @@ namespace SBO.DataAccess
                     return newCommand;
                 }
                 
-                // Longer names are tried first so that a name that is the prefix of another
-                // cannot break it. With @Doc and @DocEntry, matching @Doc first would turn
-                // @DocEntry into the @Doc literal followed by Entry.
                 var literals = new Dictionary<string, string>();
-                foreach (var p in Parameters.OrderByDescending(x => x.Name.Length))
+                foreach (var p in Parameters)
                 {
                     var pName = p.Name;
                     if (!pName.StartsWith("@"))
@@ -328,7 +325,10 @@ namespace SBO.DataAccess
                 }
 
                 // One pass puts every literal in, so a value that holds another parameter's name,
-                // such as an e-mail address, is not replaced again.
+                // such as an e-mail address, is not replaced again. Longer names are tried first so
+                // that a name that is the prefix of another cannot break it. With @Doc and
+                // @DocEntry, matching @Doc first would turn @DocEntry into the @Doc literal
+                // followed by Entry.
                 return Regex.Replace(newCommand, string.Join("|", literals.Keys.OrderByDescending(x => x.Length).Select(Regex.Escape)), m => literals[m.Value]);
             }
         }
