@@ -372,22 +372,13 @@ namespace SBO.DataAccess.QueryProvider
 
             _expression.AppendFormat("(");
 
-            if (_isHanaConnection)
-            {
-                _expression.AppendFormat("IFNULL(");
+            _expression.AppendFormat(_isHanaConnection ? "IFNULL(" : "ISNULL(");
 
-                // Only a direct member argument works; anything else gives null and fails inside
-                // HandleFieldDeclaration.
-                HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
+            // Only a direct member argument works; anything else gives null and fails inside
+            // HandleFieldDeclaration.
+            HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
 
-                _expression.AppendFormat(", N'')");
-            }
-            else
-            {
-                _expression.AppendFormat("ISNULL(");
-                HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
-                _expression.AppendFormat(", N'')");
-            }
+            _expression.AppendFormat(", N'')");
 
             _expression.AppendFormat(") = 0 )");
         }

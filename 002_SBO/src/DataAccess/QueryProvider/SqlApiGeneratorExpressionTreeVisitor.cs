@@ -491,20 +491,11 @@ namespace SBO.DataAccess.QueryProvider
             // ISNULL(column, N''), so null and empty both give 0.
             _expression.AppendFormat(_isHanaConnection ? " LENGTH" : " DATALENGTH");
             _expression.AppendFormat("(");
-            if (_isHanaConnection)
-            {
-                _expression.AppendFormat("IFNULL(");
-                // The argument is cast with as and passed straight on, so it has to be a field
-                // access on the query source.
-                HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
-                _expression.AppendFormat(", N'')");
-            }
-            else 
-            {
-                _expression.AppendFormat("ISNULL(");
-                HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
-                _expression.AppendFormat(", N'')");
-            }
+            _expression.AppendFormat(_isHanaConnection ? "IFNULL(" : "ISNULL(");
+            // The argument is cast with as and passed straight on, so it has to be a field
+            // access on the query source.
+            HandleFieldDeclaration(methodCallExpression.Arguments[0] as MemberExpression);
+            _expression.AppendFormat(", N'')");
             _expression.AppendFormat(") = 0 )");
         }
 
